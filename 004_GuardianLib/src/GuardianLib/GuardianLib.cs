@@ -216,7 +216,7 @@ namespace GuardianLib
             }
             return OS;
         }
-        private static bool IsUnix()
+        public static bool IsUnix()
         {
             return GetCurrentOS() == "unix";
         }

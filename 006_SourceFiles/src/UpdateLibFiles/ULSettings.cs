@@ -42,15 +42,22 @@ namespace UpdateLib {
 		}
 
 		public static void setSettings(Dictionary<string, string> settingsDic) {
-			foreach (KeyValuePair<string, string> pair in settingsDic) {
-				_setSetting(pair.Key, pair.Value, false);
-			}
+			// the file watcher must not reload the file between the change and its save
+			s_FileMutex.WaitOne();
+			try {
+				foreach (KeyValuePair<string, string> pair in settingsDic) {
+					_setSetting(pair.Key, pair.Value, false);
+				}
 
-			save();
+				save();
+			}
+			finally {
+				s_FileMutex.ReleaseMutex();
+			}
 		}
 
 		public static void setSetting(string route, string Value) {
-			_setSetting(route, Value, true);
+			setSettings(new Dictionary<string, string> { { route, Value } });
 		}
 
 		protected static void _setSetting(string route, string Value, bool Save) {
@@ -156,11 +163,11 @@ namespace UpdateLib {
 				s_iAmLoading = false;
 
 				try {
-					s_FileMutex.ReleaseMutex();
 					if (sr != null)
 						sr.Close();
 					if (fs != null)
 						fs.Close();
+					s_FileMutex.ReleaseMutex();
 				}
 				catch {
 				}
@@ -226,11 +233,11 @@ namespace UpdateLib {
 				s_iAmSaving = false;
 
 				try {
-					s_FileMutex.ReleaseMutex();
 					if (sw != null)
 						sw.Close();
 					if ((fs != null))
 						fs.Close();
+					s_FileMutex.ReleaseMutex();
 				}
 				catch {
 				}

@@ -436,7 +436,7 @@ namespace MelletraConfigReader
                         pass = "";
                     }
 
-                    if (port != null && Convert.ToInt32(port).ToString() == port)
+                    if (port != null && IsNumber(port))
                     {
                         ULSettings.setSetting("soft_melletra_config>proxy>ip", ip + ":" + port);
                     }
@@ -487,12 +487,12 @@ namespace MelletraConfigReader
                     dictionary.Add("soft_melletra_config>receiver>api_url_query", api_url_query);
                 }
 
-                if (send_interval != null && Convert.ToInt32(send_interval).ToString() == send_interval)
+                if (send_interval != null && IsNumber(send_interval))
                 {
                     dictionary.Add("soft_melletra_config>receiver>send_interval", send_interval);
                 }
 
-                if (query_interval != null && Convert.ToInt32(query_interval).ToString() == query_interval)
+                if (query_interval != null && IsNumber(query_interval))
                 {
                     dictionary.Add("soft_melletra_config>receiver>query_interval", query_interval);
                 }
@@ -507,6 +507,13 @@ namespace MelletraConfigReader
 
             return true;
 
+        }
+
+        // a whole number written as such ("08" or "abc" are not)
+        protected static bool IsNumber(string value)
+        {
+            int number;
+            return int.TryParse(value, out number) && number.ToString() == value;
         }
 
         protected static ULog s_log                        = null;        

@@ -313,7 +313,7 @@ namespace MelletraUpdate
                                                 //remove 
                                                 try
                                                 {
-                                                    ulib.deleteTempDownload(Folders.UPDATE_TYPE.script, (JObject)json["script"]);
+                                                    ulib.deleteTempDownload(Folders.UPDATE_TYPE.SCRIPT, (JObject)json["script"]);
                                                 }
                                                 catch (Exception e)
                                                 {
@@ -377,7 +377,7 @@ namespace MelletraUpdate
                                                 //remove 
                                                 try
                                                 {
-                                                    ulib.deleteTempDownload(Folders.UPDATE_TYPE.config, (JObject)json["config"]);
+                                                    ulib.deleteTempDownload(Folders.UPDATE_TYPE.CONFIG_INI, (JObject)json["config"]);
                                                 }
                                                 catch (Exception e)
                                                 {
@@ -453,7 +453,7 @@ namespace MelletraUpdate
                                         //remove 
                                         try
                                         {
-                                            ulib.deleteTempDownload(Folders.UPDATE_TYPE.software, (JObject)json["software"]);
+                                            ulib.deleteTempDownload(Folders.UPDATE_TYPE.SOFTWARE, (JObject)json["software"]);
                                         }
                                         catch (Exception e)
                                         {

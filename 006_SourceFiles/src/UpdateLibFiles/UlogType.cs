@@ -1,0 +1,9 @@
+namespace UpdateLib {
+	public enum UlogType {
+		INFO,
+		WARNING,
+		ERROR,
+		CRITICAL,
+		FORCEOSRESTART
+	}
+}
