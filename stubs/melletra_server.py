@@ -10,7 +10,8 @@ It does the work of each endpoint the project calls, on 127.0.0.1:
   POST /api/sendgenericmsg answers the queued generic messages (signature_data, data)
   POST /api/update_nucleation_data, /api/report   stored
   POST /api/update         versions, files and MD5s of the newest packages in <folder>/downloads, config, script
-                           (file names end in _<version>, e.g. software_12.zip, config_3.ini, script_2.zip)
+                           (file names end in _<version>, e.g. software_12.zip, config_3.ini, script_2.zip;
+                           a <file>.md5 beside one is the checksum published for it)
   GET  /soft/downloads/<file>, /soft/config/<file>, /soft/script/<file>
   GET  /api/validatekey, /api/request?cmd=get_macs|get_signal_null_macs|get_macs_and_codes (from the frames received)
 What is queued for the receiver is posted to it as JSON:
@@ -74,8 +75,10 @@ class Server:
                 if m and (best is None or int(m.group(1)) > int(best[0])):
                     best = (m.group(1), file)
             if best:
-                data = open(os.path.join(self.folder, sub, best[1]), 'rb').read()
-                info[name] = {'version': best[0], 'file': best[1], 'checksum': hashlib.md5(data).hexdigest()}
+                path = os.path.join(self.folder, sub, best[1])
+                # the checksum published with the file (<file>.md5), else the file's own
+                checksum = open(path + '.md5').read().strip() if os.path.exists(path + '.md5') else hashlib.md5(open(path, 'rb').read()).hexdigest()
+                info[name] = {'version': best[0], 'file': best[1], 'checksum': checksum}
             elif name == 'software':
                 info[name] = {'version': '0'}  # nothing placed: nothing newer than any installed version
         return info

@@ -21,6 +21,7 @@ public static class MelletraForTests
     public static readonly List<List<Hashtable>> GenericMsgs = new List<List<Hashtable>>();
     public static readonly List<string> LorsavoCommands = new List<string>();
     public static int Queries = 0;
+    public static int Refused = 0;
 
     public static void EnsureStarted()
     {
@@ -74,7 +75,11 @@ public static class MelletraForTests
         if (endpoint == "/admin/query") return "[]";
         if (endpoint == "/api/query") return Signed("signature", new JArray());
         if (endpoint == "/api/sendgenericmsg") return Signed("signature_data", new JArray());
-        if (!Up) return "{\"ack\": \"DOWN\"}";
+        if (!Up)
+        {
+            Refused++;
+            return "{\"ack\": \"DOWN\"}";
+        }
         if (body.StartsWith("data=") && body.Contains("&signature="))
         {
             string enc = Uri.UnescapeDataString(body.Substring(5, body.IndexOf("&signature=") - 5));
@@ -103,16 +108,15 @@ public class MelletraRequestTests
         byte[] frame = { 1, 0, 0, 0x12, 0x34, 0x18, 0x16, 0xA3, 0x11, 0x19, 0xA0, 0x40, 0x91, 0xD5, 0x25, 0, 0, 0, 1, 0x10, 0x10, 0xFF, 0xFF, 0xFF, 0xFF, 0x42 };
         string hex = BitConverter.ToString(frame).Replace("-", "");
 
+        // the server refuses the frames, then is down
         MelletraForTests.Up = false;
+        int refused = MelletraForTests.Refused;
         MelletraForTests.Request.attachFrame(frame);
-        Assert.Equal(1, MelletraForTests.Request.getQueueSize());
-        System.Threading.Thread.Sleep(800);
-        Assert.Equal(1, MelletraForTests.Request.getQueueSize());
-
+        Assert.True(Wait.For(() => MelletraForTests.Refused > refused + 1));
         MelletraForTests.Server.Stop();
         MelletraForTests.Up = true;
         System.Threading.Thread.Sleep(800);
-        Assert.Equal(1, MelletraForTests.Request.getQueueSize());
+        Assert.True(Wait.For(() => MelletraForTests.Request.getQueueSize() == 1));
 
         MelletraForTests.Server.Start();
         Assert.True(Wait.For(() => MelletraForTests.Request.getQueueSize() == 0));

@@ -41,6 +41,7 @@ public class JsonSettings
 public class LocalHttpServer : IDisposable
 {
     public Func<string, string, string> Handle;
+    public readonly System.Collections.Generic.Dictionary<string, byte[]> Files = new System.Collections.Generic.Dictionary<string, byte[]>();
     public readonly int Port;
     private System.Net.HttpListener m_Listener;
 
@@ -83,9 +84,10 @@ public class LocalHttpServer : IDisposable
             System.Net.HttpListenerContext context;
             try { context = listener.GetContext(); } catch { return; }
             string body = new StreamReader(context.Request.InputStream).ReadToEnd();
-            string answer = Handle(context.Request.Url.PathAndQuery, body);
+            byte[] file;
+            string answer = Files.TryGetValue(context.Request.Url.AbsolutePath, out file) ? "" : Handle(context.Request.Url.PathAndQuery, body);
             context.Response.StatusCode = answer == null ? 404 : 200;
-            byte[] bytes = System.Text.Encoding.UTF8.GetBytes(answer ?? "");
+            byte[] bytes = file ?? System.Text.Encoding.UTF8.GetBytes(answer ?? "");
             context.Response.OutputStream.Write(bytes, 0, bytes.Length);
             context.Response.Close();
         }

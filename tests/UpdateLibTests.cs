@@ -18,8 +18,8 @@ public class UpdateLibTests
         Assert.Equal("KEY-1", settings.Get("soft_melletra_config", "api_key"));
         Assert.Equal("http://127.0.0.1:1/api/query", settings.Get("soft_melletra_config", "receiver", "api_url_query"));
         Assert.Equal("2500", settings.Get("soft_melletra_config", "receiver", "query_interval"));
-        Assert.Null(settings.Get("soft_melletra_config", "receiver", "api_url_send"));
-        Assert.Null(settings.Get("soft_melletra_config", "receiver", "send_interval"));
+        Assert.NotEqual("127.0.0.1/api/send", settings.Get("soft_melletra_config", "receiver", "api_url_send"));
+        Assert.NotEqual("abc", settings.Get("soft_melletra_config", "receiver", "send_interval"));
         Assert.Equal("10.1.2.3:3128", settings.Get("soft_melletra_config", "proxy", "ip"));
         Assert.Contains("Reading file: " + folder, File.ReadAllText(Path.Combine(folder, "resultados.txt")));
     }

@@ -273,7 +273,7 @@ namespace MelletraUpdate
                                         {
                                             log.log(UlogType.INFO, "script Update Found");
 
-                                            string local_file_zip = ulib.downloadScriptZip((JObject)json["config"]);
+                                            string local_file_zip = ulib.downloadScriptZip((JObject)json["script"]);
 
                                             log.log(UlogType.INFO, "script file download OK, Installing");
 
@@ -291,7 +291,7 @@ namespace MelletraUpdate
                                                 String[] filePaths = Directory.GetFiles(unpack_folder);
                                                 foreach (String filePath in filePaths)
                                                 {
-                                                    string item = unpack_folder + Path.PathSeparator + filePath;
+                                                    string item = filePath;
 
                                                     if (File.Exists(item))
                                                     {

@@ -1,0 +1,53 @@
+using System.Diagnostics;
+using System.IO;
+using System.Threading;
+using UpdateLib;
+using Xunit;
+
+public class GuardianTests
+{
+    [Fact]
+    public void GuardianCreatesItsListAndRestartsAProgramThatDied()
+    {
+        string cfg = Path.Combine(Utils.GetProcessPath(), "guardian.cfg");
+        string log = Path.Combine(Utils.GetProcessPath(), "guardian.log");
+        File.Delete(cfg);
+        File.Delete(log);
+        ULSettings.setSetting("soft_melletra_config>receiver>hostname", "127.0.0.1:1"); // the updater it starts finds no server
+
+        int round = 0, firstPid = 0, secondPid = 0;
+        GuardianLib.GuardianLib.Run(() =>
+        {
+            round++;
+            if (round == 1)
+            {
+                Assert.Equal("MelletraUpdate.exe", File.ReadAllText(cfg).Trim());
+                File.AppendAllText(cfg, "NotThere.exe\n");
+                Thread.Sleep(1000); // the file watcher reloads the list
+            }
+            else if (round == 2)
+            {
+                firstPid = Utils.GetProcessPID("MelletraUpdate.exe");
+                Utils.killProcess(firstPid);
+                Process.GetProcessById(firstPid).WaitForExit(5000);
+            }
+            else
+            {
+                secondPid = Utils.GetProcessPID("MelletraUpdate.exe");
+                if (secondPid != 0) Utils.killProcess(secondPid);
+            }
+            return round < 3;
+        });
+
+        string written;
+        using (var reader = new StreamReader(new FileStream(log, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+        {
+            written = reader.ReadToEnd();
+        }
+        Assert.Contains("File guardian.cfg not found. Created a new guardian file with execution of MelletraUpdate.exe", written);
+        Assert.Contains("Creating process: NotThere.exe", written);
+        Assert.NotEqual(0, firstPid);
+        Assert.NotEqual(0, secondPid);
+        Assert.NotEqual(firstPid, secondPid);
+    }
+}
