@@ -261,6 +261,7 @@ namespace Enviode1000
         static long clientfail_ticks = 0;
 
         public static byte[] rx_ack = new byte[1];
+        const byte ACK = 0x06;  // acuse de recibo del soft de monitoreo
         static long delayBkpSerie = 1;
 
         public static string Mac_Xbee = " ";

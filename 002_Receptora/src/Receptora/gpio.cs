@@ -82,7 +82,7 @@ namespace GpioUtils
             {
 
 
-                case IPINS.CONTROL_AC:
+                case IPINS.ACTIVAR:
                     return 87;
                 
                 default:
@@ -93,7 +93,7 @@ namespace GpioUtils
             {
 
 
-                case IPINS.CONTROL_AC:
+                case IPINS.ACTIVAR:
                     return 87;
                 
                 default:

@@ -3,7 +3,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
-using System.Reflection;
 
 namespace UpdateLib {
 	public static class Utils {
@@ -68,7 +67,7 @@ namespace UpdateLib {
 		// true when another process runs the exe; "" is this program's own exe
 		public static bool IsApplicationRunning(string exeName) {
 			if (exeName == "") {
-				exeName = Assembly.GetEntryAssembly().Location;
+				exeName = runningExe(Process.GetCurrentProcess());
 			}
 			return findProcess(exeName, true) != 0;
 		}

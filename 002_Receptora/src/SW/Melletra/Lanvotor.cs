@@ -7,7 +7,6 @@ using System.Net.Sockets;
 using System.Net;
 using System.Security.Authentication;
 using System.IO;
-using MileVex.Argentina;
 using System.Net.Security;
 using System.Security.Cryptography.X509Certificates;
 using System.Net.Cache;

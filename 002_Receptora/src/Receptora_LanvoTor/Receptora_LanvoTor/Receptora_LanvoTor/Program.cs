@@ -20,7 +20,6 @@ using System.Security.AccessControl;
 using System.Security.Cryptography.X509Certificates;
 using System.Security.Cryptography;
 using System.Net.Security;
-using Enviode1000.ajusteDeHora;
 #endif
 
 namespace Enviode1000
@@ -32,7 +31,6 @@ namespace Enviode1000
             try
             {
                 int cs = 0;
-                int cuenta = 0;
                 bool rt = false;
                 reading_modem = false;
                 for (int i = 0; i <= 7; i++)
@@ -385,7 +383,7 @@ namespace Enviode1000
             {
                 if ((string)action["action_type"] == "DOMOTIC_ACTION")
                 {
-                    enviarPaquete(action, (byte)MSG_TIPO.DOMOTIC_ACTION, DATA_MSG_ACCION_ENVIAR, DATA_MSG_IGNORE, (byte)action["io_states"], (byte)action["io_conf"]);
+                    enviarPaquete(action, (byte)MSG_TIPO.ACCION, DATA_MSG_ACCION_ENVIAR, DATA_MSG_IGNORE, (byte)action["io_states"], (byte)action["io_conf"]);
                 }
                 else if ((string)action["action_type"] == "RESET")
                 {
@@ -793,9 +791,9 @@ namespace Enviode1000
                                 temp[17] = tardio[6];
                                 temp[18] = tardio[7];
                                 temp[19] = tardio[8];
-                                for (int i = 6; i < 10; i++)
+                                for (int i = 7; i < 11; i++)
                                 {
-                                    account[i - 6] = colaMonitoreo[0].mensajeEntero[i];
+                                    account[i - 7] = colaMonitoreo[0].mensajeEntero[i];
                                 }
                                 generaMsjTardio(temp, account);
                             }
