@@ -59,7 +59,7 @@ namespace DalvaVel
         static bool aplic = false;
 
         //maneja todos los extracted parameters del archivo .qxdm
-        static int  parametrosCantidad=1;
+        static int  parametrosCantidad=0;
         static int parametroActual=0;
         static string[] parametros = new string[150];
 
