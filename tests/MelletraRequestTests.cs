@@ -72,7 +72,11 @@ public static class MelletraForTests
                 return Answers.Dequeue().Substring(endpoint.Length + 1);
             }
         }
-        if (endpoint == "/admin/query") return "[]";
+        if (endpoint == "/admin/query")
+        {
+            lock (Received) Received.Add("/admin/query " + body);
+            return "[]";
+        }
         if (endpoint == "/api/query") return Signed("signature", new JArray());
         if (endpoint == "/api/sendgenericmsg") return Signed("signature_data", new JArray());
         if (!Up)
@@ -152,6 +156,18 @@ public class MelletraRequestTests
         Hashtable generic = MelletraForTests.GenericMsgs[0].Single();
         Assert.Equal(0x4091D525u, generic["mac"]);
         Assert.Equal(new byte[] { 0x7E, 0, 1, 0xFF }, generic["msg"]);
+    }
+
+    [Fact]
+    public void QueryHandsTheLogToTheLocalServerAsAFormField()
+    {
+        MelletraLog.writeLog("RX 12 + 34 & 56%");
+        string posted = null;
+        Assert.True(Wait.For(() => { lock (MelletraForTests.Received) posted = MelletraForTests.Received.LastOrDefault(r => r.StartsWith("/admin/query ") && r.Contains("RX")); return posted != null; }));
+
+        JObject log = JObject.Parse(System.Web.HttpUtility.ParseQueryString(posted.Substring(13))["data"]);
+        JToken entry = log["msg_log"].Single(e => (string)e["msg"] == "RX 12 + 34 & 56%");
+        Assert.Equal(DateTime.Now.Date, ((DateTime)entry["date"]).Date);
     }
 
     // A Lorsavo batch: one command for the device 4091D525, two tries each given up on after a second
