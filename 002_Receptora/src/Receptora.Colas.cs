@@ -190,12 +190,7 @@ namespace Enviode1000
                 byte[] frame = buffer.GetRange(0, largo).ToArray();
                 buffer.RemoveRange(0, largo);
 
-                byte suma = 0;
-                for (int i = 3; i < largo; i++)
-                {
-                    suma += frame[i];
-                }
-                if (suma == 0xFF)
+                if (Receptora.Xbee_encapsulado.Xbee_CHK_valor(frame) == 0)   // con su checksum la suma da 0xFF
                 {
                     WriteLine("RX " + nombre + " TCP;", ";" + BitConverter.ToString(frame).Replace("-", ";"));
                     Add_list_to_Xbee(frame);

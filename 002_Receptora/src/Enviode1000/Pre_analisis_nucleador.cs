@@ -39,12 +39,7 @@ namespace Enviode1000
                 mensaje[13] = 0xFE;
                 mensaje[14] = rx[14];
                 Array.Copy(rx, inicio, mensaje, 15, largo);
-                byte suma = 0;
-                for (int i = 3; i < mensaje.Length - 1; i++)
-                {
-                    suma += mensaje[i];
-                }
-                mensaje[mensaje.Length - 1] = (byte)(0xFF - suma);
+                mensaje[mensaje.Length - 1] = Receptora.Xbee_encapsulado.Xbee_CHK_valor(mensaje);
 
                 WriteLine("Nucleador por ruta;", ";" + BitConverter.ToString(ruta) + ";" + BitConverter.ToString(mensaje).Replace("-", ";"));
                 Flag_tipo_resp = 2;
