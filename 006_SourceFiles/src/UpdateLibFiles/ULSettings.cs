@@ -57,7 +57,13 @@ namespace UpdateLib {
 		}
 
 		public static void setSetting(string route, string Value) {
-			setSettings(new Dictionary<string, string> { { route, Value } });
+			s_FileMutex.WaitOne();
+			try {
+				_setSetting(route, Value, true);
+			}
+			finally {
+				s_FileMutex.ReleaseMutex();
+			}
 		}
 
 		protected static void _setSetting(string route, string Value, bool Save) {
