@@ -1,5 +1,7 @@
+using System;
 using System.Diagnostics;
 using System.IO;
+using System.Text.RegularExpressions;
 using System.Threading;
 using UpdateLib;
 using Xunit;
@@ -7,15 +9,18 @@ using Xunit;
 public class GuardianTests
 {
     [Fact]
-    public void GuardianCreatesItsListAndRestartsAProgramThatDied()
+    public void GuardianCreatesItsListReloadsItOnceChangedAndRestartsAProgramThatDied()
     {
+        TextWriter console = Console.Out, text = new StringWriter(), printed = TextWriter.Synchronized(text);
+        Console.SetOut(printed);
+        Func<int> reloadsPrinted = () => { lock (printed) return Regex.Matches(text.ToString(), "Updated: guardian.cfg").Count; };
         string cfg = Path.Combine(Utils.GetProcessPath(), "guardian.cfg");
         string log = Path.Combine(Utils.GetProcessPath(), "guardian.log");
         File.Delete(cfg);
         File.Delete(log);
         ULSettings.setSetting("soft_melletra_config>receiver>hostname", "127.0.0.1:1"); // the updater it starts finds no server
 
-        int round = 0, firstPid = 0, secondPid = 0;
+        int round = 0, firstPid = 0, secondPid = 0, reloads = 0;
         GuardianLib.GuardianLib.Run(() =>
         {
             round++;
@@ -24,6 +29,7 @@ public class GuardianTests
                 Assert.Equal("MelletraUpdate.exe", File.ReadAllText(cfg).Trim());
                 File.AppendAllText(cfg, "NotThere.exe\n");
                 Thread.Sleep(1000); // the file watcher reloads the list
+                reloads = reloadsPrinted();
             }
             else if (round == 2)
             {
@@ -38,6 +44,7 @@ public class GuardianTests
             }
             return round < 3;
         });
+        Console.SetOut(console);
 
         string written;
         using (var reader = new StreamReader(new FileStream(log, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
@@ -49,5 +56,7 @@ public class GuardianTests
         Assert.NotEqual(0, firstPid);
         Assert.NotEqual(0, secondPid);
         Assert.NotEqual(firstPid, secondPid);
+        Assert.InRange(reloads, 1, 5);
+        Assert.Equal(reloads, reloadsPrinted()); // idle since
     }
 }

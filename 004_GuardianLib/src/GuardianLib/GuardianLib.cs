@@ -451,7 +451,7 @@ namespace GuardianLib
                 {
                     FileSystemWatcher watcher = new FileSystemWatcher();
                     watcher.Path = folder;
-                    watcher.NotifyFilter = NotifyFilters.FileName | NotifyFilters.DirectoryName | NotifyFilters.Attributes | NotifyFilters.Size | NotifyFilters.LastWrite | NotifyFilters.LastAccess | NotifyFilters.CreationTime;
+                    watcher.NotifyFilter = NotifyFilters.FileName | NotifyFilters.DirectoryName | NotifyFilters.Attributes | NotifyFilters.Size | NotifyFilters.LastWrite | NotifyFilters.CreationTime;
                     watcher.Filter = filter;
                     watcher.Changed += new FileSystemEventHandler(obj.Invoke);
                     watcher.Created += new FileSystemEventHandler(obj.Invoke);                    
