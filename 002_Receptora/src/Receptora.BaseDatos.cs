@@ -67,7 +67,8 @@ namespace Enviode1000
             }
         }
 
-        // "D" si el ultimo evento guardado del equipo es el mismo y llego hace DeltaT segundos o menos; si no, respuesta
+        // "D" si el ultimo evento guardado del equipo es el mismo y llego hace DeltaT segundos o menos; si no, respuesta.
+        // Para entrada, el mensaje que contesta interpretar_modem (ya guardado por actualiza_estado), el veredicto de antes de guardarlo
         static string Evento_duplicado(byte[] evento, string respuesta, string la_Mac)
         {
             StateXbee equipo;
@@ -85,6 +86,10 @@ namespace Enviode1000
                 {
                     return respuesta;
                 }
+            }
+            if (evento == entrada)
+            {
+                return (equipo.repeated == 1) ? "D" : respuesta;
             }
             return (segundos >= 0 && segundos <= DeltaT) ? "D" : respuesta;
         }

@@ -851,6 +851,7 @@ namespace Enviode1000
                         else
                         {//chequacontrol de eventos duplicados
                             string respuesta = Evento_duplicado(evento_dato, "0", la_Mac);
+                            par_evento.repeated = (respuesta == "D") ? 1 : 0;
                             par_evento.Last_time = DateTime.Now.Ticks /tiempoXMinu;
                             par_evento.Last_Data = evento_dato;
 
@@ -860,6 +861,7 @@ namespace Enviode1000
                     else
                     {
                         string respuesta = Evento_duplicado(evento_dato, "0", la_Mac);
+                        par_evento.repeated = (respuesta == "D") ? 1 : 0;
                         //chequacontrol de eventos duplicados
                         par_evento.Last_time = DateTime.Now.Ticks /tiempoXMinu;
                         par_evento.Last_Data = evento_dato;
@@ -900,7 +902,7 @@ namespace Enviode1000
                 else
                 {
                     StateXbee par_enviar2 = new StateXbee(int.Parse(la_Mac, System.Globalization.NumberStyles.HexNumber), 
-                        la_Cuenta, PeriodXDefec, false, 0, 5, DateTime.Now.Ticks / tiempoXMinu, evento_dato, DateTime.Now.Ticks,
+                        la_Cuenta, PeriodXDefec, false, 0, 5, DateTime.Now.Ticks / tiempoXMinu, evento_dato, DateTime.Now.Ticks / tiempoXMinu,
                         false, 0, 0, 0, 0, 0, nucle,0,0,0,0);
                     //y lo agrego al vector dictionary
                     WriteLine("***;", ";Cargando nueva MAC = ;" + la_Mac + "; en Dictionary con numero de cuenta ;" + la_Cuenta);
