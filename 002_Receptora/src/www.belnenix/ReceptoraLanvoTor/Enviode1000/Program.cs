@@ -60,9 +60,9 @@ namespace Enviode1000
             try
             {
                 int numerito = (int)DateTime.UtcNow.Subtract(new DateTime(1970, 1, 1)).TotalSeconds;           
-                byte tipo = 0x01;     //tipo 01 si es 14 de extendido sino es 02 con datos cuando es mayor a 14      
-                if (ufAfFr[2] > 14) tipo = 0x02;
-                byte[] tramadomo = new byte[13 + ufAfFr[2] - 14];
+                byte tipo = 0x01;     //tipo 01 si es 15 de extendido sino es 02 con datos cuando es mayor a 15      
+                if (ufAfFr[2] > 15) tipo = 0x02;
+                byte[] tramadomo = new byte[13 + ufAfFr[2] - 15];
                 tramadomo[0] = (byte)(numerito >> 24 & 0xff);
                 tramadomo[1] = (byte)(numerito >> 16 & 0xff);
                 tramadomo[2] = (byte)(numerito >> 8 & 0xff);
@@ -75,7 +75,7 @@ namespace Enviode1000
                 tramadomo[9] = tipo;
                 tramadomo[10] = ufAfFr[15];
                 tramadomo[11] = ufAfFr[16];
-                tramadomo[12] = (byte)(ufAfFr[2] - 14); 
+                tramadomo[12] = (byte)(ufAfFr[2] - 15); 
                 for (int posare = 1; posare <= tramadomo[12]; posare++)
                 {
                     tramadomo[12 + posare] = ufAfFr[17 + posare];
