@@ -123,7 +123,8 @@ public class MelletraRequestTests
         Assert.True(Wait.For(() => MelletraForTests.Request.getQueueSize() == 1));
 
         MelletraForTests.Server.Start();
-        Assert.True(Wait.For(() => MelletraForTests.Request.getQueueSize() == 0));
+        Assert.True(Wait.For(() => { lock (MelletraForTests.Received) return MelletraForTests.Received.Contains("/api/send " + hex); }));
+        Assert.True(Wait.For(() => MelletraForTests.Request.getQueueSize() == 0)); // the queue's size leaves out what is being posted
         lock (MelletraForTests.Received) Assert.Single(MelletraForTests.Received, "/api/send " + hex);
     }
 
@@ -162,11 +163,14 @@ public class MelletraRequestTests
     public void QueryHandsTheLogToTheLocalServerAsAFormField()
     {
         MelletraLog.writeLog("RX 12 + 34 & 56%");
-        string posted = null;
-        Assert.True(Wait.For(() => { lock (MelletraForTests.Received) posted = MelletraForTests.Received.LastOrDefault(r => r.StartsWith("/admin/query ") && r.Contains("RX")); return posted != null; }));
-
-        JObject log = JObject.Parse(System.Web.HttpUtility.ParseQueryString(posted.Substring(13))["data"]);
-        JToken entry = log["msg_log"].Single(e => (string)e["msg"] == "RX 12 + 34 & 56%");
+        JToken entry = null;
+        Assert.True(Wait.For(() =>
+        {
+            lock (MelletraForTests.Received) entry = MelletraForTests.Received.Where(r => r.StartsWith("/admin/query "))
+                .SelectMany(r => JObject.Parse(System.Web.HttpUtility.ParseQueryString(r.Substring(13))["data"])["msg_log"])
+                .SingleOrDefault(e => (string)e["msg"] == "RX 12 + 34 & 56%");
+            return entry != null;
+        }));
         Assert.Equal(DateTime.Now.Date, ((DateTime)entry["date"]).Date);
     }
 
@@ -207,7 +211,7 @@ public class MelletraRequestTests
     public void UnansweredConfigCommandIsRetriedThenCancelled()
     {
         QueueLorsavoBatch("2");
-        Assert.True(Wait.For(() => MelletraForTests.Received.Any(r => r.StartsWith("/api/sendcfg "))));
+        Assert.True(Wait.For(() => { lock (MelletraForTests.Received) return MelletraForTests.Received.Any(r => r.StartsWith("/api/sendcfg ")); }));
         Assert.Equal(new[] { "4091D525 17481 05", "4091D525 17481 05" }, MelletraForTests.LorsavoCommands);
         string cancel = MelletraForTests.Received.First(r => r.StartsWith("/api/sendcfg ")).Substring(13);
         Assert.EndsWith("4091D525040144" + "4900", cancel);
