@@ -213,7 +213,8 @@ public class MelletraRequestTests
         QueueLorsavoBatch("2");
         Assert.True(Wait.For(() => { lock (MelletraForTests.Received) return MelletraForTests.Received.Any(r => r.StartsWith("/api/sendcfg ")); }));
         Assert.Equal(new[] { "4091D525 17481 05", "4091D525 17481 05" }, MelletraForTests.LorsavoCommands);
-        string cancel = MelletraForTests.Received.First(r => r.StartsWith("/api/sendcfg ")).Substring(13);
+        string cancel;
+        lock (MelletraForTests.Received) cancel = MelletraForTests.Received.First(r => r.StartsWith("/api/sendcfg ")).Substring(13);
         Assert.EndsWith("4091D525040144" + "4900", cancel);
 
         System.Threading.Thread.Sleep(2500);
