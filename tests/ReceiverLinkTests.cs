@@ -81,14 +81,17 @@ public class ReceiverLinkTests
     public void RemoteAtAnswerOfADeviceGoesToMelletraWithItsDataOnly()
     {
         MelletraForTests.EnsureStarted();
+        Func<string[]> sent = () => { lock (MelletraForTests.Received) return MelletraForTests.Received.Where(r => r.StartsWith("/api/sendcfg ") && r.Contains("4091D570")).ToArray(); };
         object own = Receiver.Field("m_Request");
         Receiver.SetField("m_Request", MelletraForTests.Request);
-        // 0x97 from 4091D570 for D0, status 0: a set's answer without data, a query's with one byte
-        Receiver.Modem.Write(Receiver.Frame(Hex("9701" + "0013A2004091D570" + "FFFE" + "4430" + "00")));
-        Receiver.Modem.Write(Receiver.Frame(Hex("9702" + "0013A2004091D570" + "FFFE" + "4430" + "00" + "05")));
-        Func<string[]> sent = () => { lock (MelletraForTests.Received) return MelletraForTests.Received.Where(r => r.StartsWith("/api/sendcfg ") && r.Contains("4091D570")).ToArray(); };
-        Assert.True(Wait.For(() => sent().Length == 2));
-        Receiver.SetField("m_Request", own);
+        try
+        {
+            // 0x97 from 4091D570 for D0, status 0: a set's answer without data, a query's with one byte
+            Receiver.Modem.Write(Receiver.Frame(Hex("9701" + "0013A2004091D570" + "FFFE" + "4430" + "00")));
+            Receiver.Modem.Write(Receiver.Frame(Hex("9702" + "0013A2004091D570" + "FFFE" + "4430" + "00" + "05")));
+            Assert.True(Wait.For(() => sent().Length == 2));
+        }
+        finally { Receiver.SetField("m_Request", own); }
         // time, serial, status, type (01 without data, 02 with), command, data count, data
         Assert.Equal(new[] { "4091D570" + "00" + "01" + "4430" + "00", "4091D570" + "00" + "02" + "4430" + "01" + "05" }, sent().Select(r => r.Substring(21)));
     }

@@ -104,14 +104,17 @@ public class ReceiverTests
     {
         if (DateTime.Now.Second > 50) Thread.Sleep(10000); // the registry keeps event times in whole minutes
         Receiver.SetField("broadcast_duplicados", true);
-        byte[] alarm = Receiver.ContactId("6666", '1', "13004001");
-        Event(0x4091D550, alarm);
-        Receiver.NextFrame(0x10, 0x4091D550);
-        Event(0x4091D550, alarm);
-        Receiver.NextFrame(0x10, 0x0000FFFF);
-        Event(0x4091D550, Receiver.ContactId("6666", '3', "13004001"));
-        Receiver.NextFrame(0x10, 0x4091D550);
-        Receiver.SetField("broadcast_duplicados", false);
+        try
+        {
+            byte[] alarm = Receiver.ContactId("6666", '1', "13004001");
+            Event(0x4091D550, alarm);
+            Receiver.NextFrame(0x10, 0x4091D550);
+            Event(0x4091D550, alarm);
+            Receiver.NextFrame(0x10, 0x0000FFFF);
+            Event(0x4091D550, Receiver.ContactId("6666", '3', "13004001"));
+            Receiver.NextFrame(0x10, 0x4091D550);
+        }
+        finally { Receiver.SetField("broadcast_duplicados", false); }
     }
 
     [Fact]
