@@ -111,6 +111,7 @@ public class MelletraRequestTests
     {
         byte[] frame = { 1, 0, 0, 0x12, 0x34, 0x18, 0x16, 0xA3, 0x11, 0x19, 0xA0, 0x40, 0x91, 0xD5, 0x25, 0, 0, 0, 1, 0x10, 0x10, 0xFF, 0xFF, 0xFF, 0xFF, 0x42 };
         string hex = BitConverter.ToString(frame).Replace("-", "");
+        Assert.False(System.Net.ServicePointManager.ServerCertificateValidationCallback(null, null, null, System.Net.Security.SslPolicyErrors.RemoteCertificateChainErrors));
 
         // the server refuses the frames, then is down
         MelletraForTests.Up = false;

@@ -36,5 +36,30 @@ public class UpdateLibTests
         Assert.Equal("none", ULSettings.getSetting("test_route>missing>number", "none"));
         Assert.Null(ULSettings.getSetting("test_route>inner>missing"));
         Assert.Equal("42", JsonSettings.FromFile().Get("test_route", "inner", "number"));
+
+        // a hostname with no protocol is asked over https
+        ULSettings.setSetting("soft_melletra_config>receiver>hostname", "127.0.0.1:1");
+        string file = Folders.getConfigFile(), whole = File.ReadAllText(file);
+        var edited = Newtonsoft.Json.Linq.JObject.Parse(whole);
+        ((Newtonsoft.Json.Linq.JObject)edited["soft_melletra_config"]["receiver"]).Remove("protocol");
+        edited["soft_melletra_config"]["receiver"]["hostname"] = "127.0.0.1:2";
+        File.WriteAllText(file, edited.ToString());
+        Assert.True(Wait.For(() => ULSettings.getSetting("soft_melletra_config>receiver>hostname") == "127.0.0.1:2"));
+        Assert.StartsWith("https://127.0.0.1:2/", ULSettings.getDefaultMelletraUrl(ULSettings.MelletraUrl.VALIDATE_KEY));
+
+        // another program half way through writing the file: the settings read stay, and no save replaces the file till it reads
+        try
+        {
+            File.WriteAllText(file, whole.Substring(0, whole.Length / 2));
+            System.Threading.Thread.Sleep(2000); // the file watcher tries to reload it
+            Assert.Equal("42", ULSettings.getSetting("test_route>inner>number"));
+            Assert.ThrowsAny<System.Exception>(() => ULSettings.setSetting("test_route>inner>word", "other"));
+        }
+        finally
+        {
+            File.WriteAllText(file, whole);
+        }
+        ULSettings.setSetting("test_route>inner>word", "other");
+        Assert.Equal("42", JsonSettings.FromFile().Get("test_route", "inner", "number"));
     }
 }

@@ -33,6 +33,7 @@ namespace UpdateLib {
 		protected static List<FileChangeCallback> s_Callbacks = new List<FileChangeCallback>();
 		protected static bool s_Init = false;
 		protected static JObject s_Contents = null;
+		protected static bool s_Loaded = false; // s_Contents holds the file as last read: a save may replace it
 
 		protected static bool s_iAmSaving = false;
 		protected static bool s_iAmLoading = false;
@@ -68,6 +69,8 @@ namespace UpdateLib {
 
 		protected static void _setSetting(string route, string Value, bool Save) {
 			init();
+			if (!s_Loaded)
+				load(); // throws while the file can't be read, before a save would replace it
 
 			JObject contents = s_Contents;
 			string[] keys = route.Split('>');
@@ -122,16 +125,23 @@ namespace UpdateLib {
 
 		protected static void init() {
 			if (!s_Init) {
-				s_Init = true;
-
+				s_FileMutex.WaitOne();
 				try {
-					load();
-				}
-				catch {
-				}
+					if (!s_Init) {
+						try {
+							load();
+						}
+						catch {
+						}
+						s_Init = true;
 
-				Utils.initProxy("");
-				activateFileWatcher();
+						Utils.initProxy("");
+						activateFileWatcher();
+					}
+				}
+				finally {
+					s_FileMutex.ReleaseMutex();
+				}
 			}
 		}
 
@@ -152,16 +162,20 @@ namespace UpdateLib {
 					if (json.Length > 0) {
 						s_Contents = JObject.Parse(json);
 					}
-					else {
+					else if (s_Contents == null) { // else emptied by a writer that is not done: the settings read stay
 						s_Contents = new JObject();
 					}
 				}
 				else {
 					s_Contents = new JObject();
 				}
+				s_Loaded = true;
 			}
 			catch (Exception e) {
-				s_Contents = new JObject();
+				// the settings last read stay
+				s_Loaded = false;
+				if (s_Contents == null)
+					s_Contents = new JObject();
 
 				throw new Exception("Error Reading Config File Update File: " + fileName + " - " + e.Message);
 			}
@@ -204,6 +218,7 @@ namespace UpdateLib {
 					load();
 				}
 				catch {
+					return;
 				}
 
 				Utils.initProxy("");
@@ -236,8 +251,6 @@ namespace UpdateLib {
 				throw new Exception("Error Writting Config File Update File: " + fileName + " - " + e.Message);
 			}
 			finally {
-				s_iAmSaving = false;
-
 				try {
 					if (sw != null)
 						sw.Close();
@@ -247,6 +260,8 @@ namespace UpdateLib {
 				}
 				catch {
 				}
+
+				s_iAmSaving = false;
 			}
 		}
 
@@ -256,10 +271,11 @@ namespace UpdateLib {
 			}
 
 			try {
-				WebClient wc = new WebClient();
-				byte[] rawresp = wc.DownloadData(getDefaultMelletraUrl(MelletraUrl.VALIDATE_KEY) + "?api_key=" + api_key);
-				string respBody = System.Text.Encoding.UTF8.GetString(rawresp);
-				return JObject.Parse(respBody);
+				using (WebClient wc = new WebClient()) {
+					byte[] rawresp = wc.DownloadData(getDefaultMelletraUrl(MelletraUrl.VALIDATE_KEY) + "?api_key=" + api_key);
+					string respBody = System.Text.Encoding.UTF8.GetString(rawresp);
+					return JObject.Parse(respBody);
+				}
 			}
 			catch {
 				return null;
@@ -357,7 +373,7 @@ namespace UpdateLib {
 
 		protected static string getBaseHostnameMelletraUrl(MelletraUrl url) {
 			string hostname = getSetting("soft_melletra_config>receiver>hostname");
-			string protocol = getSetting("soft_melletra_config>receiver>protocol", "http");
+			string protocol = getSetting("soft_melletra_config>receiver>protocol", "https");
 
 			if (hostname != null) {
 				hostname = protocol + "://" + hostname;

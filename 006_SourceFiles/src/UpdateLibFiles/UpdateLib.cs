@@ -132,11 +132,12 @@ namespace UpdateLib {
 			string respBody = "";
 
 			try {
-				WebClient wc = new WebClient();
-				wc.Headers[HttpRequestHeader.ContentType] = "application/x-www-form-urlencoded";
-				Byte[] byteArray = Encoding.ASCII.GetBytes("report=" + postData);
-				byte[] rawresp = wc.UploadData(reqUrl, "POST", byteArray);
-				respBody = System.Text.Encoding.UTF8.GetString(rawresp);
+				using (WebClient wc = new WebClient()) {
+					wc.Headers[HttpRequestHeader.ContentType] = "application/x-www-form-urlencoded";
+					Byte[] byteArray = Encoding.ASCII.GetBytes("report=" + postData);
+					byte[] rawresp = wc.UploadData(reqUrl, "POST", byteArray);
+					respBody = System.Text.Encoding.UTF8.GetString(rawresp);
+				}
 				JObject resp = JObject.Parse(respBody);
 
 				return resp;

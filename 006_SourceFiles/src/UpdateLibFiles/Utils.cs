@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
+using System.Net.Security;
 using System.Net.Sockets;
 
 namespace UpdateLib {
@@ -61,7 +62,7 @@ namespace UpdateLib {
 		}
 
 		public static void AlwaysValidateSSL() {
-			ServicePointManager.ServerCertificateValidationCallback = delegate { return true; };
+			ServicePointManager.ServerCertificateValidationCallback = (sender, certificate, chain, errors) => errors == SslPolicyErrors.None;
 		}
 
 		// true when another process runs the exe; "" is this program's own exe

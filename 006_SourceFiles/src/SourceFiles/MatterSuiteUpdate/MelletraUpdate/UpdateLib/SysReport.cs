@@ -32,18 +32,20 @@ namespace UpdateLib
             
             try
             {
-                WebClient wc = new WebClient();
-                wc.Headers[HttpRequestHeader.ContentType] = "application/x-www-form-urlencoded";
+                using (WebClient wc = new WebClient())
+                {
+                    wc.Headers[HttpRequestHeader.ContentType] = "application/x-www-form-urlencoded";
 
-                NameValueCollection Response = new NameValueCollection();
-                Response.Add("report", json_report);
+                    NameValueCollection Response = new NameValueCollection();
+                    Response.Add("report", json_report);
                 
-                byte[] result = wc.UploadValues(url, "POST", Response);
+                    byte[] result = wc.UploadValues(url, "POST", Response);
 
-                responseFromServer = System.Text.Encoding.UTF8.GetString(result);
+                    responseFromServer = System.Text.Encoding.UTF8.GetString(result);
 
-                JObject jResult = JObject.Parse(responseFromServer);
-                return jResult;
+                    JObject jResult = JObject.Parse(responseFromServer);
+                    return jResult;
+                }
             }
             catch (Exception ex)
             {
@@ -318,15 +320,15 @@ namespace UpdateLib
             {
                 string response = Utils.executeCommand("/usr/local/bin/belnenix-get-memfree","");
                 string[] mems = response.Split(' ');
-                foreach (string str in mems)
-                    str.Trim('\n', ' ', '\t');
+                for (int i = 0; i < mems.Length; i++)
+                    mems[i] = mems[i].Trim('\n', ' ', '\t');
 
                 return ((long.Parse(mems[0]) - long.Parse(mems[1])) / 1024).ToString() + " MB";
             }
             else
             {
-                var ramCounter = new PerformanceCounter("Memory", "Available MBytes");
-                return ramCounter.NextValue().ToString() +" MB";
+                using (var ramCounter = new PerformanceCounter("Memory", "Available MBytes"))
+                    return ramCounter.NextValue().ToString() +" MB";
             }
         }
 
@@ -464,7 +466,7 @@ namespace UpdateLib
                         case 0:
                             return "Windows 95";
                         case 10:
-                            return os.Version.Revision.ToString() == "2222A" ? "Windows 98 SE" : "Windows 98";
+                            return os.Version.Build == 2222 ? "Windows 98 SE" : "Windows 98";
                         case 90:
                             return "Windows Me";
                     }

@@ -63,7 +63,7 @@ namespace UpdateLib
                     }
                     tmpfile = new System.IO.StreamWriter(logfilepath);
 
-                    for (int i = (lines.Length - 1 - REBUILD_SIZE); i < lines.Length; i++)
+                    for (int i = (lines.Length - REBUILD_SIZE); i < lines.Length; i++)
                     {
                         tmpfile.WriteLine(lines[i]);
                     }
@@ -113,6 +113,8 @@ namespace UpdateLib
             }
             catch
             {
+                if (log_file != null)
+                    log_file.Close();
                    //too bad, no log
                 return false;
             }
