@@ -19,41 +19,51 @@ public class GuardianTests
         File.Delete(cfg);
         File.Delete(log);
         ULSettings.setSetting("soft_melletra_config>receiver>hostname", "127.0.0.1:1"); // the updater it starts finds no server
+        Func<string> written = () =>
+        {
+            using (var reader = new StreamReader(new FileStream(log, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))) return reader.ReadToEnd();
+        };
+        // an updater that runs from before the guardian
+        Process earlier = Process.Start(new ProcessStartInfo("mono", "MelletraUpdate.exe") { WorkingDirectory = Utils.GetProcessPath(), UseShellExecute = false });
+        Assert.True(Wait.For(() => Utils.GetProcessPID("MelletraUpdate.exe") == earlier.Id));
 
         int round = 0, firstPid = 0, secondPid = 0, reloads = 0;
-        GuardianLib.GuardianLib.Run(() =>
+        try
         {
-            round++;
-            if (round == 1)
+            GuardianLib.GuardianLib.Run(() =>
             {
-                Assert.Equal("MelletraUpdate.exe", File.ReadAllText(cfg).Trim());
-                File.AppendAllText(cfg, "NotThere.exe\n");
-                Thread.Sleep(1000); // the file watcher reloads the list
-                reloads = reloadsPrinted();
-            }
-            else if (round == 2)
-            {
-                firstPid = Utils.GetProcessPID("MelletraUpdate.exe");
-                Utils.killProcess(firstPid);
-                Process.GetProcessById(firstPid).WaitForExit(5000);
-            }
-            else
-            {
-                secondPid = Utils.GetProcessPID("MelletraUpdate.exe");
-                if (secondPid != 0) Utils.killProcess(secondPid);
-            }
-            return round < 3;
-        });
-        Console.SetOut(console);
-
-        string written;
-        using (var reader = new StreamReader(new FileStream(log, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
-        {
-            written = reader.ReadToEnd();
+                round++;
+                if (round == 1)
+                {
+                    Assert.Equal("MelletraUpdate.exe", File.ReadAllText(cfg).Trim());
+                    File.AppendAllText(cfg, "NotThere.exe\n");
+                    Thread.Sleep(1000); // the file watcher reloads the list
+                    reloads = reloadsPrinted();
+                }
+                else if (round == 2)
+                {
+                    Assert.DoesNotContain("Creating process: MelletraUpdate.exe", written());
+                    firstPid = Utils.GetProcessPID("MelletraUpdate.exe");
+                    Utils.killProcess(firstPid);
+                    Process.GetProcessById(firstPid).WaitForExit(5000);
+                }
+                else
+                {
+                    secondPid = Utils.GetProcessPID("MelletraUpdate.exe");
+                    if (secondPid != 0) Utils.killProcess(secondPid);
+                }
+                return round < 3;
+            });
         }
-        Assert.Contains("File guardian.cfg not found. Created a new guardian file with execution of MelletraUpdate.exe", written);
-        Assert.Contains("Creating process: NotThere.exe", written);
-        Assert.NotEqual(0, firstPid);
+        finally
+        {
+            Console.SetOut(console);
+            if (!earlier.HasExited) earlier.Kill();
+        }
+
+        Assert.Contains("File guardian.cfg not found. Created a new guardian file with execution of MelletraUpdate.exe", written());
+        Assert.Contains("Creating process: NotThere.exe", written());
+        Assert.Equal(earlier.Id, firstPid);
         Assert.NotEqual(0, secondPid);
         Assert.NotEqual(firstPid, secondPid);
         Assert.InRange(reloads, 1, 5);

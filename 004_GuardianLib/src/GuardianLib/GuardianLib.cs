@@ -61,8 +61,9 @@ namespace GuardianLib
                     }
                     log("GUARDIAN ERROR", "File " + CFG_FILE + " not found. Created a new guardian file with execution of " + m_UpdateExe);
                 }
-                catch
+                catch (Exception e)
                 {
+                    log("GUARDIAN ERROR", "File " + CFG_FILE + " could not be created: " + e.Message);
                 }
             }
         }
@@ -71,13 +72,27 @@ namespace GuardianLib
         protected static void updateProcessesSecure()
         {
             s_processesMutex.WaitOne();
-            s_processes = updateProcesses();
-            s_processesMutex.ReleaseMutex();
+            try
+            {
+                s_processes = updateProcesses();
+            }
+            finally
+            {
+                s_processesMutex.ReleaseMutex();
+            }
         }
 
         protected static void onGuardianCfgUpdate(object source, FileSystemEventArgs e)
         {
-            updateProcessesSecure();
+            try
+            {
+                updateProcessesSecure();
+            }
+            catch (Exception ex)
+            {
+                log("ERROR", ex.Message); // the list read before stays
+                return;
+            }
             System.Console.WriteLine("Updated: " + CFG_FILE);
             System.Console.WriteLine("File: " + e.FullPath + " " + e.ChangeType);
         }
@@ -103,7 +118,7 @@ namespace GuardianLib
             //watch the guardian changes
             string path = GetProcessPath();
             FileSystemEventHandler cb = new FileSystemEventHandler(onGuardianCfgUpdate);
-            RegisterFileWatcher(path, cb, CFG_FILE);
+            FileSystemWatcher watcher = RegisterFileWatcher(path, cb, CFG_FILE);
             while (callback == null || callback())
             {
                 try
@@ -117,15 +132,22 @@ namespace GuardianLib
                             createProcess(proc);
                         }
                     }
-                    s_processesMutex.ReleaseMutex();
                 }
                 catch (Exception e)
                 {
                     log("ERROR", e.Message);
                     log("ERROR", e.StackTrace);
                 }
+                finally
+                {
+                    s_processesMutex.ReleaseMutex();
+                }
                 Thread.Sleep(10000);
             }
+
+            if (watcher != null)
+                watcher.Dispose();
+            m_logFile.Close();
         }
 
 
@@ -233,6 +255,10 @@ namespace GuardianLib
             Process[] monop = GetMonoProcesses();            
             for (int i=0;i<monop.Length;i++)
             {
+                if (RunsExe(monop[i], processName))
+                {
+                    return monop[i];
+                }
                 ProcessModuleCollection pmods = monop[i].Modules;
                 for (int x = 0; x < pmods.Count; x++)
                 {                    
@@ -310,6 +336,14 @@ namespace GuardianLib
                     }
                 }
 
+                //started before this guardian, or lost by it
+                Process running = GetDeadMonoProcess(processName);
+                if (running != null)
+                {
+                    s_dprocesses[processName] = running;
+                    return true;
+                }
+
                 log("LOG", processName + " not running.");
                 return false;
             }
@@ -330,6 +364,10 @@ namespace GuardianLib
             ProcessModuleCollection pmods;
             foreach (Process p in GetMonoProcesses())
             {
+                if (RunsExe(p, processName))
+                {
+                    return true;
+                }
                 pmods = p.Modules;
                 for (int i = 0; i < pmods.Count; i++)
                 {
@@ -337,6 +375,19 @@ namespace GuardianLib
                     {
                         return true;
                     }
+                }
+            }
+            return false;
+        }
+
+        //a mono process names its exe among its arguments (an exe loaded into memory is no module of it)
+        protected static bool RunsExe(Process p, string processName)
+        {
+            foreach (string arg in File.ReadAllText("/proc/" + p.Id + "/cmdline").Split('\0'))
+            {
+                if (arg.EndsWith(processName))
+                {
+                    return true;
                 }
             }
             return false;
@@ -428,7 +479,7 @@ namespace GuardianLib
                     s_processesMutex.WaitOne();
                     foreach (string proc in s_processes)
                     {
-                        Process[] localByName = Process.GetProcessesByName(proc);
+                        Process[] localByName = Process.GetProcessesByName(Path.GetFileNameWithoutExtension(proc));
                         for (int i = 0; i < localByName.Length; i++)
                         {
                             TryToKillProcess(localByName[i]);
