@@ -63,6 +63,21 @@ public class MelletraUpdateTests
     }
 
     [Fact]
+    public void PackageFileThatCannotBeMovedInIsNotRecordedAsInstalled()
+    {
+        File.Delete(Path.Combine(m_Install, "payload.txt"));
+        Directory.CreateDirectory(Path.Combine(m_Install, "payload.txt"));
+        using (Process updater = StartUpdater())
+        {
+            string output = "";
+            Assert.True(Wait.For(() => (output += updater.StandardOutput.ReadLine() + "\n").Contains("Update aborted"), 30000));
+            updater.Kill();
+        }
+        Assert.Equal("7", JsonSettings.FromFile().Get("soft_version", "currentversion"));
+        m_Server.Dispose();
+    }
+
+    [Fact]
     public void PackageWhoseChecksumDoesNotMatchInstallsNothing()
     {
         m_UpdateInfo["software"]["checksum"] = "0123456789abcdef0123456789abcdef";

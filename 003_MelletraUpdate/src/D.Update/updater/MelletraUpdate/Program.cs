@@ -100,9 +100,10 @@ namespace MelletraUpdate
                         File.Move(destFile, backupfile);
 
                         restore_previous_file = true;
-                        isCritical = true;
                     }
 
+                    //the new file must get in place, else the installation is aborted
+                    isCritical = true;
                     File.Move(filePath, destFile);
 
                     //file installed ok, so no critical error
@@ -128,6 +129,7 @@ namespace MelletraUpdate
                         {
                             log.log(UlogType.CRITICAL, "CANNOT RESTORE BACKUP FILE" );
                         }
+                        throw;
                     }
                     else
                     {
