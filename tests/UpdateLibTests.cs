@@ -10,7 +10,8 @@ public class UpdateLibTests
         string folder = TestFolders.Fresh("configreader");
         File.WriteAllText(Path.Combine(folder, "receptora.txt"),
             "api_key = KEY-1\napi_url_send = 127.0.0.1/api/send\napi_url_query=http://127.0.0.1:1/api/query\nsend_interval=abc\nquery_interval= 2500\n");
-        File.WriteAllText(Path.Combine(folder, "proxy.txt"), "ip=10.1.2.3\nport=3128\n");
+        File.WriteAllText(Path.Combine(folder, "proxy.txt"), "ip=10.1.2.3\nport=3128\nuser=operator\npass=secret\n");
+        ULSettings.setSetting("soft_melletra_config>proxy>user", "");
 
         MelletraConfigReader.MainClass.Main(new[] { folder });
 
@@ -21,6 +22,8 @@ public class UpdateLibTests
         Assert.NotEqual("127.0.0.1/api/send", settings.Get("soft_melletra_config", "receiver", "api_url_send"));
         Assert.NotEqual("abc", settings.Get("soft_melletra_config", "receiver", "send_interval"));
         Assert.Equal("10.1.2.3:3128", settings.Get("soft_melletra_config", "proxy", "ip"));
+        Assert.Equal("operator", settings.Get("soft_melletra_config", "proxy", "user"));
+        Assert.Equal("secret", settings.Get("soft_melletra_config", "proxy", "pass"));
         Assert.Contains("Reading file: " + folder, File.ReadAllText(Path.Combine(folder, "resultados.txt")));
     }
 

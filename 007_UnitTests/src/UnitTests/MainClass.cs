@@ -227,7 +227,7 @@ namespace MelletraConfigReader
             // https://01.org/connman/documentation
 
             string eterneID = Utils.executeCommand("/usr/local/bin/belnenix-get-ethernet-id", "").Trim();
-            if (eterneID != null)
+            if (eterneID != "")
             {
                 if (ip != null && Utils.IsIPv4(ip))
                 {
@@ -323,9 +323,6 @@ namespace MelletraConfigReader
         {
             string result = s_base_interface;
 
-            // Clear interfaces
-            Utils.executeCommand("/usr/bin/truncate", "-s0 /etc/network/interfaces");
-
             if (ip != null && Utils.IsIPv4(ip))
             {
                 //static config
@@ -355,6 +352,7 @@ namespace MelletraConfigReader
                 else
                 {
                     s_log.log(UlogType.ERROR, "Not a valid ip address");
+                    return; // the interfaces stay as they are
                 }
             }
 
@@ -388,6 +386,9 @@ namespace MelletraConfigReader
             result = result + s_base_eth0_nameservers;
 
             result = result.Replace("@DNS", ((!validDNS) ? defDNS : vDNS));
+
+            // Clear interfaces
+            Utils.executeCommand("/usr/bin/truncate", "-s0 /etc/network/interfaces");
 
             File.AppendAllText("/etc/network/interfaces", result);
             s_log.log(UlogType.INFO, Utils.executeCommand("/usr/bin/service", "networking restart"));
@@ -438,17 +439,15 @@ namespace MelletraConfigReader
 
                     if (port != null && IsNumber(port))
                     {
-                        ULSettings.setSetting("soft_melletra_config>proxy>ip", ip + ":" + port);
+                        ip = ip + ":" + port;
                     }
-                    else
-                    {
-                        var dictionary = new Dictionary<string, string>();
-                        dictionary.Add("soft_melletra_config>proxy>ip",   ip);
-                        dictionary.Add("soft_melletra_config>proxy>user", user);
-                        dictionary.Add("soft_melletra_config>proxy>pass", pass);
 
-                        ULSettings.setSettings(dictionary);
-                    }
+                    var dictionary = new Dictionary<string, string>();
+                    dictionary.Add("soft_melletra_config>proxy>ip",   ip);
+                    dictionary.Add("soft_melletra_config>proxy>user", user);
+                    dictionary.Add("soft_melletra_config>proxy>pass", pass);
+
+                    ULSettings.setSettings(dictionary);
                 }                
             }
             catch (Exception e)
