@@ -113,6 +113,11 @@ public class MelletraRequestTests
         string hex = BitConverter.ToString(frame).Replace("-", "");
         Assert.False(System.Net.ServicePointManager.ServerCertificateValidationCallback(null, null, null, System.Net.Security.SslPolicyErrors.RemoteCertificateChainErrors));
 
+        // a frame the database can't take is not taken as queued
+        new DbConnector().executeNonQuery("DROP TABLE qdata");
+        Assert.ThrowsAny<Exception>(() => MelletraForTests.Request.attachFrame(frame));
+        MelletraForTests.Request.loadQueue();
+
         // the server refuses the frames, then is down
         MelletraForTests.Up = false;
         int refused = MelletraForTests.Refused;
@@ -220,5 +225,33 @@ public class MelletraRequestTests
 
         System.Threading.Thread.Sleep(2500);
         Assert.Equal(2, MelletraForTests.LorsavoCommands.Count);
+    }
+
+    [Fact]
+    public void UnansweredNoiseQueryIsGivenUpAndTheNextDeviceIsQueried()
+    {
+        // a device's noise config: queried at once, then once a period; no channels, no noise queries
+        var rules = new HardwareNoiseConfig();
+        rules.updateObject(new JObject { { "hwnc_state", "ACTIVE" }, { "hwnc_period", "1" }, { "hwnc_noise_test_per_channel_count", "1" },
+                                         { "hwnc_signal_strength_test_count", "0" }, { "hwnc_channels_to_test", "" } });
+        rules.update();
+        Assert.False(rules.isTimeToQueryNoise());
+
+        var queried = new List<uint>();
+        MelletraForTests.Request.setNoiseSendConfigCommandCb((mac, stateType, mode, cmd, count, data) => { lock (queried) queried.Add(mac); });
+        Func<string, JObject> device = serial => new JObject {
+            { "hwnc_hw_serial", serial }, { "hwnc_state", "ACTIVE" }, { "hwnc_period", "60" }, { "hwnc_noise_test_per_channel_count", "1" },
+            { "hwnc_signal_strength_test_count", "0" }, { "hwnc_channels_to_test", "0C" }, { "hwnc_timestamp", "0" },
+            { "hwnc_retry_count", "1" }, { "hwnc_lifetime", "60" } };
+        var batch = new JObject {
+            { "config", new JObject { { "cnc_send_ok_interval", "0" }, { "cnc_send_err_interval", "0" }, { "cnc_send_max_per_mac", "1" },
+                                      { "cnc_max_resp_time_per_mac", "1" }, { "cnc_force_send", "1" } } },
+            { "frames", new JArray(device("1083299110"), device("1083299111")) } };
+        lock (MelletraForTests.Answers)
+        {
+            MelletraForTests.Answers.Enqueue("/api/sendnoisecfg " + MelletraForTests.Signed("signature_data", batch).Replace("{", "{ \"ack\": \"OK\", "));
+        }
+        // neither answers: the first is given up on after a second and the other is queried
+        Assert.True(Wait.For(() => { lock (queried) return queried.Distinct().Count() == 2; }, 30000));
     }
 }

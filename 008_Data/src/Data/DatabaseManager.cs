@@ -77,6 +77,7 @@ namespace MelletraRequest
 				}
 			} catch (Exception ex) {
 				Console.WriteLine (ex.ToString ());
+				throw; // the frame is not queued
 			}
 		}
 

@@ -180,8 +180,9 @@ namespace MelletraRequest
                     }
                 }
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                MelletraLog.LogError("Commands batch not applied: " + e.Message);
             }
         }
 
@@ -265,7 +266,9 @@ namespace MelletraRequest
                                                 {
                                                     canceledList.Add(this.frameFromHashtable(obj));
                                                 }
-
+                                                this.mPendingCmds.Remove(mCurrentWorkingMac);
+                                                mSendingCmd = false;
+                                                mCurrentWorkingMac = 0;
                                             }
                                             else
                                             {
@@ -307,7 +310,17 @@ namespace MelletraRequest
             {
                 foreach (byte[] l in canceledList)
                 {
-                    this.attachCfgFrameCb(l);
+                    if (l != null) // a manager with no cancel frame gives null
+                    {
+                        try
+                        {
+                            this.attachCfgFrameCb(l);
+                        }
+                        catch (Exception e)
+                        {
+                            MelletraLog.LogError("Cancelled command not queued: " + e.Message);
+                        }
+                    }
                 }
             }
             this.sendAnyPendingMessages();

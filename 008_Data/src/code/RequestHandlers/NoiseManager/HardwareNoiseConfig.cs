@@ -39,6 +39,7 @@ namespace MelletraRequest
 				m_noise_test_per_channel_count = Convert.ToInt64((string)m_obj["hwnc_noise_test_per_channel_count"]);
 				m_signal_strength_test_count = Convert.ToInt64((string)m_obj["hwnc_signal_strength_test_count"]);
 				string channels = (string)m_obj["hwnc_channels_to_test"];
+				m_channels = new int[0];
 				if(channels.Length>0)
 				{
 					string []splitChannels = channels.Split(',');
@@ -55,6 +56,7 @@ namespace MelletraRequest
 			}
 			catch(Exception e)
 			{
+				m_active = false; // no queries on a config that could not be read
 				MelletraLog.LogError(e.ToString());
 			}
 		}
@@ -63,7 +65,7 @@ namespace MelletraRequest
 		{
 			if(m_active)
 			{
-				if(m_first ||Math.Abs(m_periodWatch.ElapsedMilliseconds - m_period)<180000)
+				if(m_first || m_periodWatch.ElapsedMilliseconds >= m_period)
 				{
 					m_periodWatch.Reset();
 					m_periodWatch.Start();

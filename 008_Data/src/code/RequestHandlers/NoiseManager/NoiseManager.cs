@@ -112,6 +112,7 @@ namespace MelletraRequest
             obj["frame_data"] = channel.ToString("X2");
             obj["state"] = (string)cmd["hwnc_state"];
             obj["retry_count"] = Convert.ToInt32((string)cmd["hwnc_retry_count"]);
+            obj["ori_retry_count"] = obj["retry_count"];
             obj["lifetime"] = Convert.ToInt32((string)cmd["hwnc_lifetime"]) * 1000;
             obj["real_state"] = ConfigCmdMsgQueue.State.Pending;
 
@@ -131,6 +132,7 @@ namespace MelletraRequest
             obj["frame_data"] = "";
             obj["state"] = (string)cmd["hwnc_state"];
             obj["retry_count"] = Convert.ToInt32((string)cmd["hwnc_retry_count"]);
+            obj["ori_retry_count"] = obj["retry_count"];
             obj["lifetime"] = Convert.ToInt32((string)cmd["hwnc_lifetime"]) * 1000;
             obj["real_state"] = ConfigCmdMsgQueue.State.Pending;
 
