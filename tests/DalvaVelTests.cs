@@ -31,7 +31,8 @@ public class DalvaVelTests : IDisposable
         }
     }
 
-    public DalvaVelTests()
+    // DalvaVel started with these settings, but for the key, value pairs given
+    private void Start(params string[] changed)
     {
         File.Copy(Path.Combine(Utils.GetProcessPath(), "DalvaVel.exe"), Path.Combine(m_Folder, "DalvaVel.exe"));
         string[][] settings = {
@@ -39,6 +40,7 @@ public class DalvaVelTests : IDisposable
             new[] { "Timeout", "10" }, new[] { "LastDL", "4091D525," }, new[] { "Lastcmd", "D405" }, new[] { "textBoxIntentos", "1" },
             new[] { "textEspera", "60" }, new[] { "IntervaloOktext", "1" }, new[] { "IntervalotextBox", "1" }, new[] { "WR", "NO" },
             new[] { "Aplicar", "NO" }, new[] { "Archivo", "none.txt" }, new[] { "TxWhenRx", "NO" }, new[] { "textBoxReintentos", "1" } };
+        for (int i = 0; i < changed.Length; i += 2) settings.Single(s => s[0] == changed[i])[1] = changed[i + 1];
         File.WriteAllText(Path.Combine(m_Folder, "DalvaVel.exe.config"), "<configuration><appSettings>" +
             string.Concat(settings.Select(s => "<add key=\"" + s[0] + "\" value=\"" + s[1] + "\" />")) + "</appSettings></configuration>");
 
@@ -85,6 +87,7 @@ public class DalvaVelTests : IDisposable
     [Fact]
     public void RemoteCommandFrameCarriesTheAddressTheCommandAndItsChecksum()
     {
+        Start();
         byte[] frame = ReadFrame();
         Assert.Equal(new byte[] { 0x7E, 0x00, 0x10, 0x17, 0x01, 0x00, 0x13, 0xA2, 0x00, 0x40, 0x91, 0xD5, 0x25, 0xFF, 0xFE, 0x00, 0x44, 0x34, 0x05, 0xED }, frame);
         Assert.Equal(0xFF, frame.Skip(3).Sum(b => b) % 256);
@@ -93,19 +96,32 @@ public class DalvaVelTests : IDisposable
     [Fact]
     public void OnlyTheOkAnswerOfTheSameAddressAndCommandCounts()
     {
+        Start();
         ReadFrame();
         byte[] otherAddress = { 0x97, 0x01, 0x00, 0x13, 0xA2, 0x00, 0x40, 0x91, 0xD5, 0x99, 0xFF, 0xFE, 0x44, 0x34, 0x00 };
         byte[] error = { 0x97, 0x01, 0x00, 0x13, 0xA2, 0x00, 0x40, 0x91, 0xD5, 0x25, 0xFF, 0xFE, 0x44, 0x34, 0x01 };
         byte[] ok = { 0x97, 0x01, 0x00, 0x13, 0xA2, 0x00, 0x40, 0x91, 0xD5, 0x25, 0xFF, 0xFE, 0x44, 0x34, 0x00 };
+        Answer(0x8A, 0x00); // a modem status
         Answer(otherAddress);
         Answer(error);
         Assert.True(Wait.For(() => Log().Contains("RX | ERROR")));
         Assert.DoesNotContain("TX OK", Log());
 
-        Answer(ok);
+        byte[] whole = Receiver.Frame(ok); // in two TCP segments
+        m_Client.GetStream().Write(whole, 0, 6);
+        System.Threading.Thread.Sleep(300);
+        m_Client.GetStream().Write(whole, 6, whole.Length - 6);
         Assert.True(Wait.For(() => Log().Contains("TX OK;")));
         Assert.Contains(";4091D525;D405;", Log().Split('\n').Single(l => l.StartsWith("TX OK;")));
         Assert.True(Wait.For(() => Log().Contains("Finalizado")));
         Assert.EndsWith("4091D525,", File.ReadAllText(Path.Combine(m_Folder, "tx_ok.txt")).Trim());
+    }
+
+    [Fact]
+    public void WithTxWhenRxTheCommandGoesToTheAddressThatSpoke()
+    {
+        Start("TxWhenRx", "SI", "LastDL", "4009D525,");
+        Answer(0x90, 0x00, 0x13, 0xA2, 0x00, 0x40, 0x09, 0xD5, 0x25, 0xFF, 0xFE, 0x01, 0x12, 0x34);
+        Assert.Equal(new byte[] { 0x40, 0x09, 0xD5, 0x25 }, ReadFrame().Skip(9).Take(4));
     }
 }

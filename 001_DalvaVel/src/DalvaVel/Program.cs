@@ -227,8 +227,8 @@ namespace DalvaVel
             }
             if (enintervalo == true)
             {
-                labelEstado = "En intervalo, faltan (s): " + (ticksInt + Intervalo*10000*1000 - DateTime.Now.Ticks) / 10000000 + "de " + Intervalo;
-                if (DateTime.Now.Ticks > ticksInt + Intervalo*10000*1000)
+                labelEstado = "En intervalo, faltan (s): " + (ticksInt + Intervalo*10000L*1000 - DateTime.Now.Ticks) / 10000000 + "de " + Intervalo;
+                if (DateTime.Now.Ticks > ticksInt + Intervalo*10000L*1000)
                     {
                         ticksInt = 0;
                         enintervalo = false;
@@ -249,7 +249,7 @@ namespace DalvaVel
             }
 
             if(TxWhenRx_checkBox == false || (TxWhenRx_checkBox == true && recibidoTxwhenRx == true))
-                if (DateTime.Now.Ticks > ticksMon + (monitoreo_count*10000*1000) && enintervalo == false)
+                if (DateTime.Now.Ticks > ticksMon + (monitoreo_count*10000L*1000) && enintervalo == false)
                 {
                  ticksMon = DateTime.Now.Ticks;
                  intentos--;
@@ -323,15 +323,15 @@ namespace DalvaVel
                     {
                         enviando = true;
 
-                        WriteLine("RX | from Seeked " + System.DateTime.Now + " | 40" + dlOK.ToString("X"));
+                        WriteLine("RX | from Seeked " + System.DateTime.Now + " | 40" + dlOK.ToString("X6"));
                         txtrue = false;
-                        textBoxDL = "40" + dlOK.ToString("X");
+                        textBoxDL = "40" + dlOK.ToString("X6");
                         yaok = false;
                         recibidoTxwhenRx = true;
                         enviar();
                     }
                 }
-                if (checksum == 255 && RX[3] != 0x90 && RX[3] != 0x8b)
+                if (checksum == 255 && RX[3] != 0x90 && RX[3] != 0x8b && RX.Length > 12)
                 {
                     dlOK = RX[10];
                     dlOK <<= 8;
@@ -392,7 +392,8 @@ namespace DalvaVel
                     }
 
                 }
-                Cola_bridge.RemoveAt(0);
+                lock (locker)
+                    Cola_bridge.RemoveAt(0);
 
             }
             if (labelEstado != "Finalizado")
@@ -621,6 +622,7 @@ namespace DalvaVel
                 reader4 = new StreamReader(stream4);
                 labelArchivo = archivo;
                 string s = reader4.ReadToEnd();
+                reader4.Close();
                 s = s.Replace("[A]", "*");
                 s = s.Replace("\r\n", "&");
                 s = s.Replace("=", "");
@@ -774,7 +776,7 @@ namespace DalvaVel
             writer2.WriteLine();
             for (int i = 0; i < 16777215; i++)
             {
-                if (DLs[i, 1] == true && DLs[i, 0] == false) writer2.Write("40" + i.ToString("X") + ",");
+                if (DLs[i, 1] == true && DLs[i, 0] == false) writer2.Write("40" + i.ToString("X6") + ",");
             }
             writer.Flush();
             writer2.Flush();
@@ -814,12 +816,12 @@ namespace DalvaVel
 
                         if (data[0] == 0x7E)
                         {
-                            stream.Read(data, 1, 2);
+                            LeerTodo(stream, data, 1, 2);
                             byte[] hola = new byte[data[2]+4];
                             hola[0] = data[0];
                         hola[1] = data[1];
                         hola[2] = data[2];
-                            stream.Read(hola, 3, data[2] + 1);
+                            LeerTodo(stream, hola, 3, data[2] + 1);
 
                             Add_list_RX(hola);
                         }
@@ -836,7 +838,8 @@ namespace DalvaVel
 
                             while (Cola_send.Count > 0)
                             {
-                                Monitor.Enter(locker);
+                                lock (locker)
+                                {
 
                                 Console.WriteLine("*** " + System.DateTime.Now+":"+System.DateTime.Now.Millisecond + " TX to Receptor : " + System.BitConverter.ToString(Cola_send[0]));
 
@@ -845,7 +848,7 @@ namespace DalvaVel
                                 stream.Write(Cola_send[0], 0, Cola_send[0].Length);
                                 Cola_send.RemoveAt(0);
 
-                                Monitor.Exit(locker);
+                                }
 
                             }
                         }
@@ -860,6 +863,23 @@ namespace DalvaVel
             catch
             {
                 Console.WriteLine("Falla de conexion con el servidor TCP");
+            }
+            finally
+            {
+                tcpClient.Close();
+            }
+        }
+
+        // Lee count bytes: una trama puede llegar en varios segmentos TCP
+        static void LeerTodo(NetworkStream stream, byte[] buffer, int offset, int count)
+        {
+            while (count > 0)
+            {
+                int leidos = stream.Read(buffer, offset, count);
+                if (leidos == 0)
+                    throw new IOException("Conexion cerrada");
+                offset += leidos;
+                count -= leidos;
             }
         }
         
