@@ -62,7 +62,7 @@ namespace oblevel {
         {
             if ("" != file)
             {
-                string str = Path.GetExtension(file).Substring(1);
+                string str = Path.GetExtension(file).TrimStart('.');
                 if (str != null)
                 {
                     int num;
@@ -144,18 +144,26 @@ namespace oblevel {
             jObject["tick"]["tick_health"] = CONSOLE_MAX_HISTORY;
             jObject["tick"]["last_tick"] = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
             JArray jArray = new JArray();
-            foreach (long nn in m_ConsoleLog.Keys)
+            m_ConsoleLogMutex.WaitOne();
+            try
             {
-                long n = (nn);
-                if (n > last_id)
+                foreach (long nn in m_ConsoleLog.Keys)
                 {
-                    JObject value = m_ConsoleLog[n];
-                    JObject jObject2 = new JObject();
-                    jObject2["id"] = n;
-                    jObject2["time"] = DateTime.Parse((string)value["date"]).ToString("yyyy-MM-dd HH:mm:ss");
-                    jObject2["msg"] = value["msg"];
-                    jArray.AddFirst(jObject2);
+                    long n = (nn);
+                    if (n > last_id)
+                    {
+                        JObject value = m_ConsoleLog[n];
+                        JObject jObject2 = new JObject();
+                        jObject2["id"] = n;
+                        jObject2["time"] = DateTime.Parse((string)value["date"]).ToString("yyyy-MM-dd HH:mm:ss");
+                        jObject2["msg"] = value["msg"];
+                        jArray.AddFirst(jObject2);
+                    }
                 }
+            }
+            finally
+            {
+                m_ConsoleLogMutex.ReleaseMutex();
             }
             jObject["data"] = jArray;
             return jObject.ToString();
@@ -268,7 +276,15 @@ namespace oblevel {
                             {
                                 if (!string.IsNullOrEmpty(value))
                                 {
-                                    action2Send.value = byte.Parse(value, System.Globalization.NumberStyles.HexNumber);
+                                    try
+                                    {
+                                        action2Send.value = byte.Parse(value, System.Globalization.NumberStyles.HexNumber);
+                                    }
+                                    catch
+                                    {
+                                        fail = true;
+                                        check_error = "Debe ingresar un valor.";
+                                    }
                                 }
                                 try
                                 {
@@ -283,10 +299,13 @@ namespace oblevel {
                         }
                         if (!fail)
                         {
-                            action2Send.State = Action_STATE.SEND_PENDING;
-                            s_LastActionID++;
-                            action2Send.ID = s_LastActionID;
-                            m_ActionsToSend.Add(action2Send);
+                            lock (m_ActionsToSend)
+                            {
+                                action2Send.State = Action_STATE.SEND_PENDING;
+                                s_LastActionID++;
+                                action2Send.ID = s_LastActionID;
+                                m_ActionsToSend.Add(action2Send);
+                            }
                         }
                     }
                     JObject jObject = new JObject();
@@ -339,23 +358,26 @@ namespace oblevel {
                         s_log.log(UlogType.ERROR, exc.Message);
                     }
                     JArray jArray = new JArray();
-                    foreach (ActionToSend item in m_ActionsToSend)
+                    lock (m_ActionsToSend)
                     {
-                        if (item.State == Action_STATE.SEND_PENDING)
+                        foreach (ActionToSend item in m_ActionsToSend)
                         {
-                            item.State = Action_STATE.WAITING_RESPONSE;
-                            item.sentTimestamp = DateTime.Now;
-                            JObject jObject = new JObject();
-                            jObject["action_type"] = "CONFIG_MANUAL";
-                            jObject["hw_code"] = (uint)item.user;
-                            jObject["company_code"] = 0;
-                            jObject["receiver_code"] = 0;
-                            jObject["hw_serial"] = 0;
-                            jObject["msg_type"] = (uint)item.type;
-                            jObject["data_msg_config_type"] = (uint)item.qualifier;
-                            jObject["data_msg_config_param"] = (ushort)item.evt_code;
-                            jObject["config_value"] = (uint)item.value;
-                            jArray.Add(jObject);
+                            if (item.State == Action_STATE.SEND_PENDING)
+                            {
+                                item.State = Action_STATE.WAITING_RESPONSE;
+                                item.sentTimestamp = DateTime.Now;
+                                JObject jObject = new JObject();
+                                jObject["action_type"] = "CONFIG_MANUAL";
+                                jObject["hw_code"] = (uint)item.user;
+                                jObject["company_code"] = 0;
+                                jObject["receiver_code"] = 0;
+                                jObject["hw_serial"] = 0;
+                                jObject["msg_type"] = (uint)item.type;
+                                jObject["data_msg_config_type"] = (uint)item.qualifier;
+                                jObject["data_msg_config_param"] = (ushort)item.evt_code;
+                                jObject["config_value"] = (uint)item.value;
+                                jArray.Add(jObject);
+                            }
                         }
                     }
                     string returnString = jArray.ToString();
@@ -366,24 +388,27 @@ namespace oblevel {
                     JObject jObject = new JObject();
                     jObject["ok"] = false;
                     UInt64 id = UInt64.Parse(getGETdata(e.Request, "cfg_action_id"));
-                    foreach (ActionToSend item in m_ActionsToSend)
+                    lock (m_ActionsToSend)
                     {
-                        if (item.State == Action_STATE.WAITING_RESPONSE)
+                        foreach (ActionToSend item in m_ActionsToSend)
                         {
-                            TimeSpan span = DateTime.Now - item.sentTimestamp;
-                            if (span.TotalSeconds >= ACTION_TIMEOUT_SECS)
+                            if (item.State == Action_STATE.WAITING_RESPONSE)
                             {
-                                // We are managing the timeouts here, after 10 seconds of waiting, it will timeout.
-                                item.State = Action_STATE.FAILED;
+                                TimeSpan span = DateTime.Now - item.sentTimestamp;
+                                if (span.TotalSeconds >= ACTION_TIMEOUT_SECS)
+                                {
+                                    // We are managing the timeouts here, after 10 seconds of waiting, it will timeout.
+                                    item.State = Action_STATE.FAILED;
+                                }
                             }
-                        }
-                        if (item.ID == id)
-                        {
-                            jObject["ok"] = true;
-                            jObject["state"] = new JObject();
-                            jObject["state"]["ac_state"] = item.State.ToString();
-                            jObject["state"]["ac_response"] = item.value.ToString();
-                            break;
+                            if (item.ID == id)
+                            {
+                                jObject["ok"] = true;
+                                jObject["state"] = new JObject();
+                                jObject["state"]["ac_state"] = item.State.ToString();
+                                jObject["state"]["ac_response"] = item.value.ToString();
+                                break;
+                            }
                         }
                     }
                     string returnString = jObject.ToString();
@@ -395,26 +420,29 @@ namespace oblevel {
                     byte type = byte.Parse(getPOSTdata(param, "type"));
                     ushort evt_code = ushort.Parse(getPOSTdata(param, "evt_code"));
                     byte value = byte.Parse(getPOSTdata(param, "value"));
-                    foreach (ActionToSend item in m_ActionsToSend)
+                    lock (m_ActionsToSend)
                     {
-                        if (item.State == Action_STATE.WAITING_RESPONSE)
+                        foreach (ActionToSend item in m_ActionsToSend)
                         {
-                            // There are two cases: 
-                            // 1 - Config change response - accept
-                            // 2 - Reset response - accept
-
-                            if ((byte)item.type == type && (ushort)item.evt_code == evt_code)
+                            if (item.State == Action_STATE.WAITING_RESPONSE)
                             {
-                                item.State = Action_STATE.EXECUTED;
-                                item.value = value;
-                            }
-                            // Special case for reset where type is RESET and evt_code is zero
-                            else if ((byte)item.type == type && item.type == MSG_TIPO.RESET)
-                            {
-                                item.State = Action_STATE.EXECUTED;
-                                item.value = value;
-                            }
+                                // There are two cases: 
+                                // 1 - Config change response - accept
+                                // 2 - Reset response - accept
 
+                                if ((byte)item.type == type && (ushort)item.evt_code == evt_code)
+                                {
+                                    item.State = Action_STATE.EXECUTED;
+                                    item.value = value;
+                                }
+                                // Special case for reset where type is RESET and evt_code is zero
+                                else if ((byte)item.type == type && item.type == MSG_TIPO.RESET)
+                                {
+                                    item.State = Action_STATE.EXECUTED;
+                                    item.value = value;
+                                }
+
+                            }
                         }
                     }
                 }
