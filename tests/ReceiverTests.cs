@@ -79,6 +79,16 @@ public class ReceiverTests
         mark++;
         Receiver.WaitMessage("1011           @    ", ref mark, 15000);
         Assert.InRange((DateTime.Now - first).TotalSeconds, 4, 9); // supervision of 5 s in the tests' config.ini
+
+        // an interval of a minute or more, the last heartbeat 70 s ago
+        Receiver.SetField("supervision_intervalo", 65);
+        try
+        {
+            Receiver.SetField("superv", DateTime.Now.AddSeconds(-70));
+            mark = Receiver.Messages.Count;
+            Receiver.WaitMessage("1011           @    ", ref mark, 3000);
+        }
+        finally { Receiver.SetField("supervision_intervalo", 5); }
     }
 
     [Fact]
@@ -115,6 +125,92 @@ public class ReceiverTests
             Receiver.NextFrame(0x10, 0x4091D550);
         }
         finally { Receiver.SetField("broadcast_duplicados", false); }
+    }
+
+    [Fact]
+    public void OverTcpWithSerialBackupAndMultipleReportingEachMessageGoesToBothUntilTheClientLeaves()
+    {
+        object active = Receiver.Field("currentClient");
+        Receiver.SetField("portStr", "17008");
+        Receiver.Call("StartListen");
+        Receiver.Silent = true; // here the TCP client acknowledges
+        Receiver.SetField("BackupSerieTcp", true);
+        Receiver.SetField("ReporteMultiple", true);
+        Receiver.SetField("monitoreo_ip", true);
+        Receiver.SetField("supervision_intervalo", 3600); // no heartbeat meanwhile
+        var received = new System.Collections.Generic.List<string>();
+        try
+        {
+            using (var client = new System.Net.Sockets.TcpClient("127.0.0.1", 17008))
+            {
+                // the monitoring software answers each "%NN#message*" with its index NN
+                new Thread(() =>
+                {
+                    var stream = client.GetStream();
+                    string text = "";
+                    byte[] buffer = new byte[1024];
+                    int count;
+                    try
+                    {
+                        while ((count = stream.Read(buffer, 0, buffer.Length)) > 0)
+                        {
+                            text += System.Text.Encoding.ASCII.GetString(buffer, 0, count);
+                            for (int end; text.StartsWith("%") && (end = text.IndexOf('*')) > 0; text = text.Substring(end + 1))
+                            {
+                                lock (received) received.Add(text.Substring(4, end - 4));
+                                stream.Write(System.Text.Encoding.ASCII.GetBytes(text.Substring(1, 2)), 0, 2);
+                            }
+                        }
+                    }
+                    catch (Exception) { }
+                }) { IsBackground = true }.Start();
+                Assert.True(Wait.For(() => (int)Receiver.Field("currentClient") > 0));
+
+                int mark = Receiver.Messages.Count;
+                Event(0x4091D590, Receiver.ContactId("9990", '1', "13001001"));
+                Assert.True(Wait.For(() => { lock (received) return received.Contains("5011 189990113001001"); }));
+                Receiver.WaitMessage("5011 189990113001001", ref mark); // and on the backup serial port
+            }
+            Assert.True(Wait.For(() => (int)Receiver.Field("currentClient") == 0, 2000)); // it closed its connection: at once, not at a later failed send
+        }
+        finally
+        {
+            Receiver.SetField("monitoreo_ip", false);
+            Receiver.SetField("ReporteMultiple", false);
+            Receiver.SetField("BackupSerieTcp", false);
+            Receiver.SetField("currentClient", active);
+            Receiver.SetField("supervision_intervalo", 5);
+            Receiver.Silent = false;
+        }
+    }
+
+    [Fact]
+    public void AutoProgrammingWithFewDevicesRegisteredSendsBothTestPeriods()
+    {
+        Func<int, string, Enviode1000.Program.StateXbee> device = (mac, account) => new Enviode1000.Program.StateXbee(
+            mac, account, 5, false, 0, 5, 0, new byte[9], 0, false, 0, 0, 0, 0, 0, new byte[4], 0, 0, 0, 0);
+        var previous = device(0x4091D580, "8880");
+        previous.peri_66 = previous.peri_6A3 = 3; // its programming got no answer
+        var current = device(0x4091D581, "8881");
+        object registry = Receiver.Field("BaseDatos");
+        var programming = (Enviode1000.Program.cuenta_en_prog)Receiver.Field("progamando_test");
+        programming.MAC = previous.MAC;
+        programming.ULTIMO_ENVIO = 0;
+        lock (Receiver.Field("locker1"))
+            Receiver.SetField("BaseDatos", new System.Collections.Generic.Dictionary<int, Enviode1000.Program.StateXbee> { { previous.MAC, previous }, { current.MAC, current } });
+        Receiver.SetField("frecuencia_envio_prog", 1);
+        try
+        {
+            Receiver.Call("Auto_prog_senial_test", current.MAC, "8881");
+            Receiver.NextFrame(0x10, 0x4091D581); // its 66 period
+            Receiver.NextFrame(0x10, 0x4091D581); // its 6A3 period
+            Assert.Equal(new[] { 2, 2, 3, 3 }, new[] { previous.peri_66, previous.peri_6A3, current.peri_66, current.peri_6A3 });
+        }
+        finally
+        {
+            Receiver.SetField("frecuencia_envio_prog", 0);
+            lock (Receiver.Field("locker1")) Receiver.SetField("BaseDatos", registry);
+        }
     }
 
     [Fact]

@@ -602,6 +602,8 @@ namespace Enviode1000
 
                 while (!loop)
                 {
+                  try
+                  {
 
                     byte[] recibido = RecGPRS.Receive(ref remote_recgprs);
                     Console.WriteLine("Datos recepcionado de {0} :\n {1}\n", remote_recgprs.ToString(), BitConverter.ToString(recibido));
@@ -639,7 +641,11 @@ namespace Enviode1000
                     else
                         Console.WriteLine("Longitud del mensaje inapropiada");
 
-
+                  }
+                  catch (Exception e)
+                  {
+                      WriteLine("***;", ";Error en receptora GPRS : " + e.ToString());
+                  }
                 }
             }
             catch (Exception e)
@@ -649,6 +655,7 @@ namespace Enviode1000
             finally
             {                
                 RecGPRS.Close();                
+                sck.Close();
             }
 
         }
@@ -671,7 +678,7 @@ namespace Enviode1000
                         byte[] rr_5m = new byte[9] { 0x88, 0x88, 0x18, 0x13, 0x52, 0x11, 0x11, 0x9a, 0x20 };
                         byte[] Paque_Result = new byte[4];
 
-                        StateXbee[] StateActual7 = new StateXbee[BaseDatos.Count];
+                        StateXbee[] StateActual7 = new StateXbee[4]; // hasta dos del equipo anterior y dos del actual
 
                         StateXbee Statedispo = new StateXbee(Int32.Parse("A1234567", NumberStyles.HexNumber), "1111", PeriodXDefec, false, 0, 5, DateTime.Now.Ticks, rr_5m, DateTime.Now.Ticks, false, 0, 0, 0, 0, 0, Paque_Result, 0, 0, 0, 0);
 

@@ -174,8 +174,12 @@ namespace GpioUtils
         {
 
             int pinCode = gpio.GetPINCode (pin);
-            pins_files[pinCode].WriteLine(state ? "1" : "0");
-            pins_files[pinCode].Flush();
+            StreamWriter pinFile;
+            if (pins_files.TryGetValue(pinCode, out pinFile)) // un pin sin codigo o que no se pudo preparar no se escribe
+            {
+                pinFile.WriteLine(state ? "1" : "0");
+                pinFile.Flush();
+            }
         }
 
         public static void InitPins() 

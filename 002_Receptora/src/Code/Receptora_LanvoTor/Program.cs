@@ -32,7 +32,7 @@ namespace Enviode1000
                 {
                     try
                     {
-                        if (currentClient <= 0)
+                        if (currentClient <= 0 || ReporteMultiple)
                             if (DateTime.Now.Ticks / 600000000 - clientfail_ticks >= delayBkpSerie)
                             {
                                 backupSerialPort.Write(msj + final_msj_char);
@@ -213,8 +213,9 @@ namespace Enviode1000
 
                         try
                         {
-                            System.Net.NetworkInformation.Ping pingSender = new System.Net.NetworkInformation.Ping();
-                            System.Net.NetworkInformation.PingReply reply = pingSender.Send(IPAddress.Parse("8.8.8.8"));
+                            System.Net.NetworkInformation.PingReply reply;
+                            using (System.Net.NetworkInformation.Ping pingSender = new System.Net.NetworkInformation.Ping())
+                                reply = pingSender.Send(IPAddress.Parse("8.8.8.8"));
                             if (reply.Status == System.Net.NetworkInformation.IPStatus.Success)
                             {
                                 GpioUtils.gpio.Write(GpioUtils.OPINS.INTERNET, false);
@@ -357,9 +358,6 @@ namespace Enviode1000
 
                 yearn = "" + DateTime.Now.Year;
 
-                writer.Flush();
-                stream.Close();
-
                 string newFolder;
                 newFolder = Folders.getInstallationFolder() + "log" + Path.DirectorySeparatorChar;
                 if (!Directory.Exists(newFolder))
@@ -367,13 +365,16 @@ namespace Enviode1000
                     Directory.CreateDirectory(newFolder);
                 }
 
-                Console.WriteLine("Comprimiendo archivos de carpeta Log y moviendo a comp ...");
-                All_comp(Folders.getInstallationFolder() + "log", Folders.getInstallationFolder() + "log/comp", "");
-
                 filename = newFolder + rx_name + "-" + yearn + "-" + monthn + "-" + dayn + ".csv";
 
+                // el log del dia anterior se cierra recien con el nuevo abierto
+                StreamWriter anterior = writer;
                 stream = new FileStream(filename, FileMode.Create);
                 writer = new StreamWriter(stream);
+                anterior.Close();
+
+                Console.WriteLine("Comprimiendo archivos de carpeta Log y moviendo a comp ...");
+                All_comp(Folders.getInstallationFolder() + "log", Folders.getInstallationFolder() + "log/comp", Path.GetFileName(filename));
 
                 Console.WriteLine("Verificando tamaño de carpeta comp ...");
 

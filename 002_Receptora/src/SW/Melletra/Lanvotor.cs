@@ -227,7 +227,8 @@ namespace Enviode1000
                 else { throw new System.ArgumentException("Parameter cannot be null", "monitoreo_ip"); }
 
                 leido = sr.ReadLine();					//read portstr
-                if (leido != null) { portStr = sr.ReadLine(); System.Console.WriteLine("Puerto TCP = {0}", leido); }
+                leido = sr.ReadLine();				//portstr
+                if (leido != null) { portStr = leido; System.Console.WriteLine("Puerto TCP = {0}", leido); }
                 else { throw new System.ArgumentException("Parameter cannot be null", "portstr"); }
 
                 leido = sr.ReadLine();					//read flag de puente de gestion
@@ -288,7 +289,7 @@ namespace Enviode1000
                 leido = sr.ReadLine();					//read zona4por2
                 if (leido == null) { throw new System.ArgumentException("Parameter cannot be null", "zona4por2"); }
                 zona4por2 = sr.ReadLine();						//zona4por2
-                System.Console.WriteLine("Zona 4 por 2 = {0}", leido);
+                System.Console.WriteLine("Zona 4 por 2 = {0}", zona4por2);
 
                 leido = sr.ReadLine();					//read ReporteMultiple
                 if (leido == null) { throw new System.ArgumentException("Parameter cannot be null", "ReporteMultiple"); }
@@ -438,7 +439,7 @@ namespace Enviode1000
                 leido = sr.ReadLine();				//send_test_bridge_from_nuc
                 if (leido == null) { throw new System.ArgumentException("Parameter cannot be null", "test_from_ nuc_to_bridge"); }
                 if (leido == "S") { send_test_bridge_from_nuc = true; }
-                System.Console.WriteLine("Generar msj 66 a bridge de choclos nucleadores", leido);
+                System.Console.WriteLine("Generar msj 66 a bridge de choclos nucleadores = {0}", leido);
 
                 leido = sr.ReadLine();					//read gprs enabled
                 leido = sr.ReadLine();				//gprs enabled
@@ -461,7 +462,7 @@ namespace Enviode1000
 
                 leido = sr.ReadLine();                    //read periodo auto programación 6A3
                 leido = sr.ReadLine();                //periodo auto programación 6A3
-                if (leido == null) { leido = sr.ReadLine(); }
+                if (leido == null) { throw new System.ArgumentException("Parameter cannot be null", "período Testeo 6A3"); }
                 periodo_testeo6A3 = System.Convert.ToInt32(leido);
                 System.Console.WriteLine("Auto programación período de testeo 6A3 = {0} minutos", leido);
 

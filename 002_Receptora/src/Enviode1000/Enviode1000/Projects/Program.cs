@@ -163,7 +163,7 @@ namespace Enviode1000
 						}
 
 				sup_red();
-				if (difv.Seconds > supervision_intervalo)
+				if (difv.TotalSeconds > supervision_intervalo)
 				{
 					supervision();
 				}

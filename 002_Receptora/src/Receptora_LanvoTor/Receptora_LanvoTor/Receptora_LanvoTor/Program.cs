@@ -338,7 +338,7 @@ namespace Enviode1000
                 reciver[1] = lista_mac[lid, 1];
                 reciver[0] = lista_mac[lid, 0];
             }
-            if (reciver[3] != 0 && reciver[2] != 0 && reciver[1] != 0 && reciver[0] != 0)
+            if (reciver[3] != 0 || reciver[2] != 0 || reciver[1] != 0 || reciver[0] != 0)
             {
                 msg[7] = genParCI(msg);
                 spwrite(msg, reciver);
@@ -576,6 +576,13 @@ namespace Enviode1000
             {
                 dirIP = " " + theSockId.m_clientNumber + " " + theSockId.m_currentSocket.RemoteEndPoint.ToString() + " ";
                 int iRx = theSockId.m_currentSocket.EndReceive(asyn);
+                if (iRx == 0)
+                {
+                    // el cliente cerro la conexion
+                    WriteLine("***;", ";Client" + dirIP + " closed the connection");
+                    disconnectClient(theSockId.m_clientNumber);
+                    return;
+                }
                 char[] chars = new char[iRx + 1];
                 System.Text.Decoder d = System.Text.Encoding.UTF8.GetDecoder();
                 int charLen = d.GetChars(theSockId.dataBuffer, 0, iRx, chars, 0);

@@ -301,7 +301,7 @@ namespace Enviode1000
                         {
                             string[] splitsys = GpioUtils.gpio.Version_linux();
                             if ((Convert.ToInt32(splitsys[0].ToString()) == 3) && (Convert.ToInt32(splitsys[1].ToString()) > 7) ||
-                            (Convert.ToInt32(splitsys[2].ToString()) > 3))
+                            (Convert.ToInt32(splitsys[0].ToString()) > 3))
                             {
                                 WriteLine("***;", ";Kernel linux > 3.7 detectado");
                             }
@@ -631,6 +631,7 @@ namespace Enviode1000
             if (SeleccionoConBoton()){
                 WriteLine("***;", ";Apagando por Boton ;");
                 hacerExit();
+                exit = 2; // ya cerrado: el loop principal termina sin volver a cerrar
                 System.Diagnostics.Process.Start("/usr/local/bin/belnenix-shutdown.sh");
             }
             else
