@@ -182,7 +182,8 @@ namespace MelletraRequest
             }
             catch (Exception e)
             {
-                MelletraLog.LogError("Commands batch not applied: " + e.Message);
+                if (o["data"] != null) // an answer without a batch has nothing to apply
+                    MelletraLog.LogError("Commands batch not applied: " + e.Message);
             }
         }
 
