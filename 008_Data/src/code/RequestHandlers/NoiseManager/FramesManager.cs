@@ -268,14 +268,9 @@ namespace MelletraRequest
                                                     canceledList.Add(this.frameFromHashtable(obj));
                                                 }
                                                 this.mPendingCmds.Remove(mCurrentWorkingMac);
-                                                mSendingCmd = false;
-                                                mCurrentWorkingMac = 0;
                                             }
-                                            else
-                                            {
-                                                mSendingCmd = false;
-                                                mCurrentWorkingMac = 0;
-                                            }
+                                            mSendingCmd = false;
+                                            mCurrentWorkingMac = 0;
                                         }
                                         else if(mCancelType == COMMAND_CANCEL_TYPE.DIRECT)
                                         {
