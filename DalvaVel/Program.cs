@@ -227,8 +227,8 @@ namespace DalvaVel
             }
             if (enintervalo == true)
             {
-                labelEstado = "En intervalo, faltan (s): " + (ticksInt + Intervalo*10000L*1000 - DateTime.Now.Ticks) / 10000000 + "de " + Intervalo;
-                if (DateTime.Now.Ticks > ticksInt + Intervalo*10000L*1000)
+                labelEstado = "En intervalo, faltan (s): " + (ticksInt + Intervalo * TimeSpan.TicksPerSecond - DateTime.Now.Ticks) / TimeSpan.TicksPerSecond + "de " + Intervalo;
+                if (DateTime.Now.Ticks > ticksInt + Intervalo * TimeSpan.TicksPerSecond)
                     {
                         ticksInt = 0;
                         enintervalo = false;
@@ -249,7 +249,7 @@ namespace DalvaVel
             }
 
             if(TxWhenRx_checkBox == false || (TxWhenRx_checkBox == true && recibidoTxwhenRx == true))
-                if (DateTime.Now.Ticks > ticksMon + (monitoreo_count*10000L*1000) && enintervalo == false)
+                if (DateTime.Now.Ticks > ticksMon + (monitoreo_count * TimeSpan.TicksPerSecond) && enintervalo == false)
                 {
                  ticksMon = DateTime.Now.Ticks;
                  intentos--;
@@ -788,7 +788,7 @@ namespace DalvaVel
         public static void Connect(int puerto = 7002, String server = "localhost")
         {
             Console.WriteLine("Iniciando .....");
-            Timeout = (DateTime.Now.Ticks / 600000000);
+            Timeout = (DateTime.Now.Ticks / TimeSpan.TicksPerMinute);
 
             TcpClient tcpClient;
             try
@@ -895,11 +895,11 @@ namespace DalvaVel
 
         public static void Add_list_TX(byte[] datos)
         {
-            Console.WriteLine("time = " + DateTime.Now.Ticks / 600000000);
+            Console.WriteLine("time = " + DateTime.Now.Ticks / TimeSpan.TicksPerMinute);
             Console.WriteLine("timeout = " + Timeout );
             Console.WriteLine("timeout config = " + time);
-            Console.WriteLine("Diferencia = " + ((DateTime.Now.Ticks / 600000000) - (Timeout)));
-            if ((DateTime.Now.Ticks / 600000000) - (Timeout) >= time) 
+            Console.WriteLine("Diferencia = " + ((DateTime.Now.Ticks / TimeSpan.TicksPerMinute) - (Timeout)));
+            if ((DateTime.Now.Ticks / TimeSpan.TicksPerMinute) - (Timeout) >= time) 
             {
                 Console.WriteLine("Finalizando programa por Timeout");
                 chau();

@@ -691,19 +691,19 @@ namespace Enviode1000
             int retval = -1;
             try
             {
-                if (colaMonitoreo.Count == 0 || (colaMonitoreo.Count < colaTamano && -colaMonitoreo[0].ticksOrg + (System.DateTime.Now.Ticks / 10000000) < colaTimeoutS || modoServicio))
+                if (colaMonitoreo.Count == 0 || (colaMonitoreo.Count < colaTamano && -colaMonitoreo[0].ticksOrg + (System.DateTime.Now.Ticks / TimeSpan.TicksPerSecond) < colaTimeoutS || modoServicio))
                 {
                     colaMonitoreoStruct elem;
                     elem.mensajeEntero = msj;
-                    elem.ticksOrg = System.DateTime.Now.Ticks / 10000000;
+                    elem.ticksOrg = System.DateTime.Now.Ticks / TimeSpan.TicksPerSecond;
                     colaMonitoreo.Add(elem);
                     retval = 1;
                 }
                 else
                 {
                     retval = -1;
-                    if (!ignore_ackError) { WriteLine("***;", ";QUEUE OVERLOAD LARGO: ;" + colaMonitoreo.Count + "/" + colaTamano + "; DELAY: " + (-colaMonitoreo[0].ticksOrg + (System.DateTime.Now.Ticks / 10000000)) + "/" + colaTimeoutS + "s"); }
-                    else { WriteLineMelletra("***;", ";QUEUE OVERLOAD LARGO: ;" + colaMonitoreo.Count + "/" + colaTamano + "; DELAY: " + (-colaMonitoreo[0].ticksOrg + (System.DateTime.Now.Ticks / 10000000)) + "/" + colaTimeoutS + "s"); }
+                    if (!ignore_ackError) { WriteLine("***;", ";QUEUE OVERLOAD LARGO: ;" + colaMonitoreo.Count + "/" + colaTamano + "; DELAY: " + (-colaMonitoreo[0].ticksOrg + (System.DateTime.Now.Ticks / TimeSpan.TicksPerSecond)) + "/" + colaTimeoutS + "s"); }
+                    else { WriteLineMelletra("***;", ";QUEUE OVERLOAD LARGO: ;" + colaMonitoreo.Count + "/" + colaTamano + "; DELAY: " + (-colaMonitoreo[0].ticksOrg + (System.DateTime.Now.Ticks / TimeSpan.TicksPerSecond)) + "/" + colaTimeoutS + "s"); }
                 }
                 return retval;
             }

@@ -116,7 +116,7 @@ namespace Enviode1000
 							disconnectClient(currentClient);
 							if (clientfail_ticks == 0)
 							{
-								clientfail_ticks = System.DateTime.Now.Ticks / 600000000;
+								clientfail_ticks = System.DateTime.Now.Ticks / TimeSpan.TicksPerMinute;
 							}
 						}
 						if (!ignore_ackError)
@@ -138,7 +138,7 @@ namespace Enviode1000
 					}
 				}
 
-				if (modoServicio) if ((System.DateTime.Now.Ticks - modoServicioInicio) / 600000000 > servicioTimeoutM)
+				if (modoServicio) if ((System.DateTime.Now.Ticks - modoServicioInicio) / TimeSpan.TicksPerMinute > servicioTimeoutM)
 					{
 						WriteLine("***;", ";MODO SERVICIO FINALIZADO");
 						modoServicio = false;
@@ -399,7 +399,7 @@ namespace Enviode1000
 				FCmdPacket[14] = source_SLb[3];
 				
 				DateTime dt=DateTime.UtcNow;
-				int segundosG = (int)((dt.Ticks - 630822816000000000) / 10000000);
+				int segundosG = (int)((dt.Ticks - 630822816000000000) / TimeSpan.TicksPerSecond);
 				FCmdPacket[15] = Convert.ToByte(segundosG >> 24 & 0xFF);
 				FCmdPacket[16] = Convert.ToByte(segundosG >> 16 & 0xFF);
 				FCmdPacket[17] = Convert.ToByte(segundosG >> 8 & 0xFF);

@@ -33,7 +33,7 @@ namespace Enviode1000
                     try
                     {
                         if (currentClient <= 0 || ReporteMultiple)
-                            if (DateTime.Now.Ticks / 600000000 - clientfail_ticks >= delayBkpSerie)
+                            if (DateTime.Now.Ticks / TimeSpan.TicksPerMinute - clientfail_ticks >= delayBkpSerie)
                             {
                                 backupSerialPort.Write(msj + final_msj_char);
                                 backupSerialPort.DiscardInBuffer();
@@ -317,12 +317,12 @@ namespace Enviode1000
                 }
                 FailedACK++;
 
-                WriteLine("Heart Beat;", ";AEMIDQCV =;" + errora + ";" + errors_acum + ";" + error_msj + ";" + error_api + ";" + melletra_error + ";" + m_Request.getQueueSize() + ";" + colaMonitoreo.Count+";"+enviados_a_melletra+ ";" + ((-colaMonitoreo[0].ticksOrg + DateTime.Now.Ticks / 10000000)));
+                WriteLine("Heart Beat;", ";AEMIDQCV =;" + errora + ";" + errors_acum + ";" + error_msj + ";" + error_api + ";" + melletra_error + ";" + m_Request.getQueueSize() + ";" + colaMonitoreo.Count+";"+enviados_a_melletra+ ";" + ((-colaMonitoreo[0].ticksOrg + DateTime.Now.Ticks / TimeSpan.TicksPerSecond)));
 
                 //GPIO
                 if (isBeagleB()) { GpioUtils.gpio.Write(GpioUtils.OPINS.ACK_ERROR, false); }
 
-                if (modoServicio) WriteLine("***;", ";MODO SERVICIO ACTIVO restan: ;" + (((DateTime.Now.Ticks - modoServicioInicio)/600000000)*-1 + servicioTimeoutM)  );
+                if (modoServicio) WriteLine("***;", ";MODO SERVICIO ACTIVO restan: ;" + (((DateTime.Now.Ticks - modoServicioInicio) / TimeSpan.TicksPerMinute)*-1 + servicioTimeoutM)  );
 
                 enviados_a_melletra = 0;
 
