@@ -509,8 +509,7 @@ namespace MelletraUpdate
                 catch (Exception e)
                 {
                     Console.WriteLine(DateTime.Now.ToString() + " - ERROR CRITICO: " + e.Message);
-                    StreamWriter file = null;
-                    file = File.AppendText(Utils.GetProcessPath() + Path.DirectorySeparatorChar + Folders.LOG_DOMOUPDATE_CRITICAL);
+                    StreamWriter file = File.AppendText(Utils.GetProcessPath() + Path.DirectorySeparatorChar + Folders.LOG_DOMOUPDATE_CRITICAL);
 
                     file.WriteLine(DateTime.Now.ToString() + " - ERROR CRITICO: " + e.Message);
                     file.WriteLine("ERROR STACK: " + e.StackTrace);

@@ -50,58 +50,37 @@ namespace oblevel {
             catch (Exception e)
             {
                 Console.WriteLine(DateTime.Now.ToString() + " - ERROR CRITICO: " + e.Message);
-                StreamWriter w = null;
-                w = File.AppendText(Utils.GetProcessPath() + Path.DirectorySeparatorChar + Folders.LOG_OBLEVEL_CRITICAL);
+                StreamWriter w = File.AppendText(Utils.GetProcessPath() + Path.DirectorySeparatorChar + Folders.LOG_OBLEVEL_CRITICAL);
                 w.WriteLine(DateTime.Now.ToString() + " - ERROR CRITICO: " + e.Message);
                 w.WriteLine(" ERROR STACK: " + e.StackTrace);
                 w.Close();
             }
-            return;
         }
         protected static string GetContentType(string file)
         {
             if ("" != file)
             {
-                string str = Path.GetExtension(file).TrimStart('.');
-                if (str != null)
+                switch (Path.GetExtension(file).TrimStart('.'))
                 {
-                    int num;
-                    if (contentTypes == null)
-                    {
-                        Dictionary<string, int> dictionary = new Dictionary<string, int>(8);
-                        dictionary.Add("htm", 0);
-                        dictionary.Add("html", 0);
-                        dictionary.Add("js", 1);
-                        dictionary.Add("css", 2);
-                        dictionary.Add("png", 3);
-                        dictionary.Add("jpg", 4);
-                        dictionary.Add("jpeg", 4);
-                        dictionary.Add("gif", 5);
-                        contentTypes = dictionary;
-                    }
-                    if (contentTypes.TryGetValue(str, out num))
-                    {
-                        switch (num)
-                        {
-                            case 0:
-                                return "text/html";
+                    case "htm":
+                    case "html":
+                        return "text/html";
 
-                            case 1:
-                                return "text/javascript";
+                    case "js":
+                        return "text/javascript";
 
-                            case 2:
-                                return "text/css";
+                    case "css":
+                        return "text/css";
 
-                            case 3:
-                                return "image/png";
+                    case "png":
+                        return "image/png";
 
-                            case 4:
-                                return "image/jpeg";
+                    case "jpg":
+                    case "jpeg":
+                        return "image/jpeg";
 
-                            case 5:
-                                return "image/gif";
-                        }
-                    }
+                    case "gif":
+                        return "image/gif";
                 }
             }
             return "text/html";
@@ -147,17 +126,16 @@ namespace oblevel {
             m_ConsoleLogMutex.WaitOne();
             try
             {
-                foreach (long nn in m_ConsoleLog.Keys)
+                foreach (long n in m_ConsoleLog.Keys)
                 {
-                    long n = (nn);
                     if (n > last_id)
                     {
                         JObject value = m_ConsoleLog[n];
-                        JObject jObject2 = new JObject();
-                        jObject2["id"] = n;
-                        jObject2["time"] = DateTime.Parse((string)value["date"]).ToString("yyyy-MM-dd HH:mm:ss");
-                        jObject2["msg"] = value["msg"];
-                        jArray.AddFirst(jObject2);
+                        JObject line = new JObject();
+                        line["id"] = n;
+                        line["time"] = DateTime.Parse((string)value["date"]).ToString("yyyy-MM-dd HH:mm:ss");
+                        line["msg"] = value["msg"];
+                        jArray.AddFirst(line);
                     }
                 }
             }
@@ -494,7 +472,6 @@ namespace oblevel {
 
         public static string ZIP_NAME = "gestion.zip";
 
-        private static Dictionary<string, int> contentTypes;
         protected static Dictionary<string, MemoryStream> s_Files = new Dictionary<string, MemoryStream>();
         protected static Dictionary<long, JObject> m_ConsoleLog = new Dictionary<long, JObject>();
         protected static List<ActionToSend> m_ActionsToSend = new List<ActionToSend>();
