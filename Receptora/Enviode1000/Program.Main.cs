@@ -28,7 +28,6 @@ namespace Enviode1000
         {
             try
             {
-                int numerito = (int)DateTime.UtcNow.Subtract(new DateTime(1970, 1, 1)).TotalSeconds;
                 byte[] tramaxbee = new byte[1 + 12 + 2 + 4+ data_count];
                 byte[] macarray = new byte[4];
                 byte[] cmdarray = new byte[2];
@@ -125,8 +124,6 @@ namespace Enviode1000
                busco el dispositivo en la base de datos siempre el mismo que envió para buscar el numero de cuenta y la MAC correspondiente
                ======================================================================= */
 
-                bool noCargarContador = true;
-
 
                 //analizo si existe el dispositivo buscando por la cuenta
 
@@ -143,7 +140,7 @@ namespace Enviode1000
                     par_evento = pair.Value;
                     if (par_evento.Acount == cSend)
                     {
-                        noCargarContador = false; byte[] mac_e5c = Varios_conversores.StringToByteArray(par_evento.MAC.ToString("X"));
+                        byte[] mac_e5c = Varios_conversores.StringToByteArray(par_evento.MAC.ToString("X"));
 
                         if (par_evento.Cuenta_nucleador[0] != 0x00)
                         { //Cuenta_nucleador on
@@ -247,7 +244,7 @@ namespace Enviode1000
 
         #endregion
 
-        #region MTODOS
+        #region MÉTODOS
         /// <summary>
         /// metodo principal
         /// </summary>
@@ -397,10 +394,6 @@ namespace Enviode1000
 
                     loop = true; //arranco loop
                     startLoop = System.DateTime.Now;//para establecer un tiempo de salida del loop para centrarlo en la recepción de los datos
-                    DateTime perdido2 = System.DateTime.Now;    //llevo el tiempo para calcular perdidas en la comunicacion aire serie
-                    TimeSpan tiempo2 = System.DateTime.Now - perdido2;  //tiempo total de loop
-                    object processStringLock = new Object();
-                    TimeSpan timeout = new TimeSpan(0, 0, 0, 0, 1);
 
                     int cuenta_pulsador_salida=0;
                     while (exit == 0)

@@ -246,7 +246,7 @@ namespace Enviode1000
                                 if (reemplazar_q)
                                 { cqd = 'E'; }
                                 string fs = "5" + nro_receptora + " 189999" + cqd + "12111190";
-                                int sr = agregarAColaMonitoreo(fs);
+                                agregarAColaMonitoreo(fs);
                                 if (!no_responder)
                                 {
                                     spwrite(entrada, source_SL);
@@ -269,7 +269,7 @@ namespace Enviode1000
                                 String msg = System.BitConverter.ToString(entrada);
                                 msg = msg.Replace("-", "");
                                 string fs = "5" + nro_receptora + " 18" + msg[0] + msg[1] + msg[2] + msg[3] + cqd + "60311190";
-                                int sr = agregarAColaMonitoreo(fs); 
+                                agregarAColaMonitoreo(fs); 
                             }
                         }
                         else
@@ -585,12 +585,8 @@ namespace Enviode1000
                 }
                 char[] chars = new char[iRx + 1];
                 System.Text.Decoder d = System.Text.Encoding.UTF8.GetDecoder();
-                int charLen = d.GetChars(theSockId.dataBuffer, 0, iRx, chars, 0);
+                d.GetChars(theSockId.dataBuffer, 0, iRx, chars, 0);
                 System.String szData = new System.String(chars);
-                String hl = "" + theSockId.m_clientNumber + ":";
-                String sd = "" + szData.ToUpper();
-                byte[] byData = System.Text.Encoding.ASCII.GetBytes(sd);
-                Socket workerSocket = theSockId.m_currentSocket;
                 if (BackupSerieTcp && currentClient == -1 || (currentClient == 0))
                     if ((szData[0] == (char)ACK) && m_workerSocketList[theSockId.m_clientNumber - 1] != null)
                     {

@@ -16,11 +16,9 @@ using System.Data.SqlClient;
 using System.Data;
 using MelletraRequest;
 using System.Globalization;
-using System.Net.NetworkInformation;
 using System.Management;
 using System.IO.Compression;
 using System.Collections.Concurrent;
-using System.Net.Sockets;
 
 using UpdateLib;
 
@@ -580,11 +578,7 @@ namespace Enviode1000
 
             int puerto_local = Port;
             
-            byte longitud_parent =0;
-            byte[] Datagram_in = new byte[2];
-
             byte[] identificacion_in = new byte[8];
-            byte[] identificacion_sv = new byte[8];
 
             bool loop = false;
 
@@ -789,15 +783,7 @@ namespace Enviode1000
                 StateXbee[] StateActual = new StateXbee[BaseDatos.Count];
                 StateXbee Statedispo = new StateXbee(Int32.Parse("A1234567", NumberStyles.HexNumber), "1111", PeriodXDefec, false, 0, 5, DateTime.Now.Ticks, estado_anterior, DateTime.Now.Ticks, false, 0, 0, 0, 0, 0, Paque_Result, 0, 0, 0, 0);
 
-                byte[] last66 = new byte[2];
-                byte[] servicios_last = new byte[9];
-
                 string MAC_STRING = BitConverter.ToString(source_SL).Replace("-", "");
-
-                System.Array.Copy(entrada, 0, servicios_last, 0, 2);
-
-                string servi_string = BitConverter.ToString(last66).Replace("-", "");
-
 
                 int MAC_INT = Int32.Parse(MAC_STRING, System.Globalization.NumberStyles.HexNumber);
 
@@ -807,15 +793,12 @@ namespace Enviode1000
 
                     if (entrada[4] == 0x0D) //13 65
                     {
-
-                        string lejo = BitConverter.ToString(entrada);
                         //Caso de estado recibido 0x66 //0x13 66 
                         Statedispo.peri_66 = 1;  // 1 ok, 2 error, 3 no llego al server, 
                     }
                     else if (entrada[4] == 0x02)
                     {
                         //Caso de estado recibido 0x6A3
-                        string lejo = BitConverter.ToString(entrada);
                         Statedispo.peri_6A3 = 1;
                     }
 
