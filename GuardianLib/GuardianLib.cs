@@ -264,9 +264,7 @@ namespace GuardianLib
                 {                    
                     if (pmods[x].FileName.EndsWith(processName))
                     {
-                        {
-                            return monop[i];
-                        }
+                        return monop[i];
                     }                    
                 }
                 

@@ -12,7 +12,7 @@ namespace MelletraRequest
 
 		public DbConnector ()
 		{
-			dbCon = (IDbConnection)new SqliteConnection (CONNECTION_STRING);
+			dbCon = new SqliteConnection (CONNECTION_STRING);
 			dbCon.Open ();
 		}
 

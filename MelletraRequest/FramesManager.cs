@@ -154,8 +154,8 @@ namespace MelletraRequest
 
                         mMaxRespTimePerCmd = parseToken(cfg_obj[mTableAbbr + "max_resp_time_per_mac"], 1) * 1000;
 
-                        mForceSend = (1 == parseToken(cfg_obj[mTableAbbr + "force_send"], (UInt32)0));
-                        if (1 == parseToken(cfg_obj[mTableAbbr + "cancel_batch"], (UInt32)0))
+                        mForceSend = (1 == parseToken(cfg_obj[mTableAbbr + "force_send"], 0));
+                        if (1 == parseToken(cfg_obj[mTableAbbr + "cancel_batch"], 0))
                         {
                             resetAll();
                             DebugCond.WriteLine("Commands Batch cancelled.");

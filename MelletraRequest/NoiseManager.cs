@@ -74,11 +74,11 @@ namespace MelletraRequest
             {
 
 
-                if (!this.mPendingCmds.ContainsKey((UInt32)mac))
+                if (!this.mPendingCmds.ContainsKey(mac))
                 {
-                    this.mPendingCmds.Add((UInt32)mac, new ConfigCmdMsgQueue(mac, (int)this.mSendRetryMaxPerMac));
+                    this.mPendingCmds.Add(mac, new ConfigCmdMsgQueue(mac, (int)this.mSendRetryMaxPerMac));
                 }
-                this.mPendingCmds[(UInt32)mac].Messages.Add(obj);
+                this.mPendingCmds[mac].Messages.Add(obj);
             }
             catch (Exception e)
             {
@@ -179,7 +179,7 @@ namespace MelletraRequest
                     cmd |= (short)(frame[11] << 0);
 
                     //Check if frame corresponds to message and remove from pending messages
-                    if (mac == this.mCurrentWorkingMac && this.mPendingCmds.ContainsKey((UInt32)mac))
+                    if (mac == this.mCurrentWorkingMac && this.mPendingCmds.ContainsKey(mac))
                     {
 
                         if (mode == (int)EVT_CFG_MODE.RESP_QUERY || mode == (int)EVT_CFG_MODE.RESP_WRITE)
@@ -219,10 +219,7 @@ namespace MelletraRequest
 
         public override byte[] frameFromHashtable(Hashtable obj)
         {
-            byte[] arrayToSend = null;
-            
-
-            return arrayToSend;
+            return null;
         }
 
         protected void updateState()

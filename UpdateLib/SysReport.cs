@@ -365,8 +365,7 @@ namespace UpdateLib
         }
         public static DriveInfo getDriveInfo(string drive)
         {
-            DriveInfo i = new DriveInfo(@drive);
-            return i;
+            return new DriveInfo(drive);
         }
 
          

@@ -76,7 +76,7 @@ namespace UpdateLib {
 			string[] keys = route.Split('>');
 			for (int i = 0; i < keys.Length - 1; i++) {
 				string key = keys[i];
-				if (!(contents[key] != null)) {
+				if (contents[key] == null) {
 					contents[key] = new JObject();
 				}
 
@@ -254,7 +254,7 @@ namespace UpdateLib {
 				try {
 					if (sw != null)
 						sw.Close();
-					if ((fs != null))
+					if (fs != null)
 						fs.Close();
 					s_FileMutex.ReleaseMutex();
 				}

@@ -168,11 +168,11 @@ namespace Enviode1000
 					supervision();
 				}
 				difv = DateTime.Now - superv;
-				if (Convert.ToInt32(DateTime.Now.Hour) != Convert.ToInt32(hourn))    // Detecta el cambio de hora en el sistema
+				if (DateTime.Now.Hour != Convert.ToInt32(hourn))    // Detecta el cambio de hora en el sistema
 				{
 					cambio_hora();
 				}
-				if (Convert.ToInt32(DateTime.Now.Day) != Convert.ToInt32(dayn)) // Detecta el cambio de dia en el log
+				if (DateTime.Now.Day != Convert.ToInt32(dayn)) // Detecta el cambio de dia en el log
 				{
 					cambio_dia();
 				}

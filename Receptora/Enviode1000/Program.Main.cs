@@ -100,12 +100,12 @@ namespace Enviode1000
                 (byte)(mac >> 8 & 0xff), (byte)(mac >> 0 & 0xff) };
                 tramaxbee[0] = (byte)(code >> 8 & 0xff);
                 tramaxbee[1] = (byte)(code >> 0 & 0xff);
-                tramaxbee[2] = (byte)(msg_type);
+                tramaxbee[2] = msg_type;
                 tramaxbee[3] = (byte)(mode << 4 & 0xff | cmd >> 8 & 0xff);
                 tramaxbee[4] = (byte)(cmd & 0xff);
-                tramaxbee[5] = (byte)(val);
-                tramaxbee[6] = (byte)(msg_type_val);
-                tramaxbee[7] = (byte)(17);          //checksum
+                tramaxbee[5] = val;
+                tramaxbee[6] = msg_type_val;
+                tramaxbee[7] = 17;          //checksum
                 tramaxbee[7] = genParCI(tramaxbee);
 
                 //estructura temporal para analisis de acount--mac
@@ -297,8 +297,8 @@ namespace Enviode1000
                         try
                         {
                             string[] splitsys = GpioUtils.gpio.Version_linux();
-                            if ((Convert.ToInt32(splitsys[0].ToString()) == 3) && (Convert.ToInt32(splitsys[1].ToString()) > 7) ||
-                            (Convert.ToInt32(splitsys[0].ToString()) > 3))
+                            if ((Convert.ToInt32(splitsys[0]) == 3) && (Convert.ToInt32(splitsys[1]) > 7) ||
+                            (Convert.ToInt32(splitsys[0]) > 3))
                             {
                                 WriteLine("***;", ";Kernel linux > 3.7 detectado");
                             }

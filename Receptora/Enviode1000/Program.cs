@@ -606,7 +606,7 @@ namespace Enviode1000
 
 
 
-                    if (recibido.Length > 3 && recibido.Length == (Int16)recibido[2] + 4 && recibido[2] >= 11)
+                    if (recibido.Length > 3 && recibido.Length == recibido[2] + 4 && recibido[2] >= 11)
                     {
                         if (recibido[0] == 0x7E)
                         {
