@@ -41,7 +41,7 @@ namespace DalvaVel
                 
 
         static string filename = ""; // log name
-        static byte[] hgr = new byte[100]; //command
+        static byte[] trama = new byte[100]; //command
         
 
         static bool atwrSent = false;
@@ -351,7 +351,7 @@ namespace DalvaVel
                     }
                 }
                 // RX frame ID = TX frame ID, DL and DH = Originating DL ,DH, command index = Command, status = 0.
-                if (RX[3] != 0x8b && checksum == 255 && RX[3] == 151 && RX[9] == hgr[9] && RX[10] == hgr[10] && RX[11] == hgr[11] && RX[12] == hgr[12] && RX[15] == hgr[16] && RX[16] == hgr[17])
+                if (RX[3] != 0x8b && checksum == 255 && RX[3] == 151 && RX[9] == trama[9] && RX[10] == trama[10] && RX[11] == trama[11] && RX[12] == trama[12] && RX[15] == trama[16] && RX[16] == trama[17])
                 {
                     if (enintervalo == false && RX[17] == 0 && asciiBytes[0] == RX[15] && asciiBytes[1] == RX[16])
                     {
@@ -476,49 +476,49 @@ namespace DalvaVel
 
 
                     string cmdID = Convert.ToString(comboBoxCmdID);
-                    string desablocos;
+                    string opciones;
 
-                    if(checkBoxAplicar == true) desablocos = "02";
-                    else desablocos = "00";
+                    if(checkBoxAplicar == true) opciones = "02";
+                    else opciones = "00";
 
-                    string hola =  textBoxCmdData;
-                    asciiBytes = System.Text.Encoding.ASCII.GetBytes(hola);
+                    string comandoAT =  textBoxCmdData;
+                    asciiBytes = System.Text.Encoding.ASCII.GetBytes(comandoAT);
 
-                    hola = hola.Substring(2, hola.Length - 2);
-                    string asciiHola = "" + Convert.ToString(asciiBytes[0], 16) + Convert.ToString(asciiBytes[1], 16) + hola;
+                    comandoAT = comandoAT.Substring(2, comandoAT.Length - 2);
+                    string comandoATHex = "" + Convert.ToString(asciiBytes[0], 16) + Convert.ToString(asciiBytes[1], 16) + comandoAT;
 
 
                     // LISTO 08026131 FFFE 02 44 = accion:AT DV
-                    mensaje = "" + cmdID[0] + cmdID[1] + textBoxFrameID + textBoxDH + textBoxDL + "FFFE" + desablocos + asciiHola;
+                    mensaje = "" + cmdID[0] + cmdID[1] + textBoxFrameID + textBoxDH + textBoxDL + "FFFE" + opciones + comandoATHex;
                     for (int i = 0; i < mensaje.Length; i++)
                     {
                         string sub= Convert.ToString(mensaje[i])+Convert.ToString(mensaje[i+1]);
                         i++;
-                        int pp= Int32.Parse(sub, System.Globalization.NumberStyles.HexNumber);
-                        checksum += pp;
+                        int valor= Int32.Parse(sub, System.Globalization.NumberStyles.HexNumber);
+                        checksum += valor;
                     }
                     int l = mensaje.Length >> 1;
-                    string valori2 = "7E00";
+                    string cabecera = "7E00";
                     if (l < 16)
                     {
-                        valori2 = valori2 + "0";
+                        cabecera = cabecera + "0";
                     }
-                    string valori3 = String.Format("{0:X}", 255 - (checksum & 255));
+                    string checksumHex = String.Format("{0:X}", 255 - (checksum & 255));
                     if (255 - (checksum & 255) < 16)
                     {
-                        valori3 = "0" + valori3;
+                        checksumHex = "0" + checksumHex;
                     }
-                    mensaje = valori2 + String.Format("{0:X}", l) + mensaje + valori3;
+                    mensaje = cabecera + String.Format("{0:X}", l) + mensaje + checksumHex;
                     int length = mensaje.Length;
                     for (int i = 0; i < (length >> 1); i++)
                     {
-                        hgr[i] = byte.Parse("" + mensaje[2 * i] + mensaje[2 * i + 1], System.Globalization.NumberStyles.HexNumber);
+                        trama[i] = byte.Parse("" + mensaje[2 * i] + mensaje[2 * i + 1], System.Globalization.NumberStyles.HexNumber);
                     }
                     if (atwrSent == false)
                     {
                         cmdOk = false;
                     }
-                    Add_list_TX(hgr);
+                    Add_list_TX(trama);
                     ticksMon = DateTime.Now.Ticks;
                     monitoreo_count = Convert.ToInt32(textBoxEspera);
                     txcount++;
@@ -817,13 +817,13 @@ namespace DalvaVel
                         if (data[0] == 0x7E)
                         {
                             LeerTodo(stream, data, 1, 2);
-                            byte[] hola = new byte[data[2]+4];
-                            hola[0] = data[0];
-                        hola[1] = data[1];
-                        hola[2] = data[2];
-                            LeerTodo(stream, hola, 3, data[2] + 1);
+                            byte[] recibido = new byte[data[2]+4];
+                            recibido[0] = data[0];
+                        recibido[1] = data[1];
+                        recibido[2] = data[2];
+                            LeerTodo(stream, recibido, 3, data[2] + 1);
 
-                            Add_list_RX(hola);
+                            Add_list_RX(recibido);
                         }
                         else
                         {

@@ -226,8 +226,8 @@ namespace MelletraConfigReader
 
             // https://01.org/connman/documentation
 
-            string eterneID = Utils.executeCommand("/usr/local/bin/belnenix-get-ethernet-id", "").Trim();
-            if (eterneID != "")
+            string ethernetID = Utils.executeCommand("/usr/local/bin/belnenix-get-ethernet-id", "").Trim();
+            if (ethernetID != "")
             {
                 if (ip != null && Utils.IsIPv4(ip))
                 {
@@ -239,11 +239,11 @@ namespace MelletraConfigReader
 
                     if (netmask != null && Utils.IsIPv4(netmask) && gateway != null && Utils.IsIPv4(gateway))
                     {
-                        s_log.log(UlogType.INFO, Utils.executeCommand("/usr/lib/connman/test/set-ipv4-method", eterneID + " manual " + ip + " " + netmask + " " + gateway));
+                        s_log.log(UlogType.INFO, Utils.executeCommand("/usr/lib/connman/test/set-ipv4-method", ethernetID + " manual " + ip + " " + netmask + " " + gateway));
                     }
                     else
                     {
-                        s_log.log(UlogType.INFO, Utils.executeCommand("/usr/lib/connman/test/set-ipv4-method", eterneID + " manual " + ip));
+                        s_log.log(UlogType.INFO, Utils.executeCommand("/usr/lib/connman/test/set-ipv4-method", ethernetID + " manual " + ip));
                     }                        
                 }
                 else
@@ -251,7 +251,7 @@ namespace MelletraConfigReader
                     //Set dhcp
                     if ("auto" == ip || "dhcp" == ip)
                     {
-                        s_log.log(UlogType.INFO, Utils.executeCommand("/usr/lib/connman/test/set-ipv4-method", eterneID + " dhcp"));
+                        s_log.log(UlogType.INFO, Utils.executeCommand("/usr/lib/connman/test/set-ipv4-method", ethernetID + " dhcp"));
                     }
                     else
                     {
@@ -265,9 +265,9 @@ namespace MelletraConfigReader
                 {
                     bool validDNS = true;
 
-                    string[] vDns = dns.Split(',');
+                    string[] dnsIPs = dns.Split(',');
                     string vDNS = "";
-                    foreach (string dnsIP in vDns)
+                    foreach (string dnsIP in dnsIPs)
                     {
                         string vDnsIP = dnsIP.Trim();
                         if (!Utils.IsIPv4(vDnsIP))
@@ -282,21 +282,21 @@ namespace MelletraConfigReader
 
                     if (validDNS)
                     {
-                        s_log.log(UlogType.INFO, Utils.executeCommand("/usr/lib/connman/test/set-nameservers", eterneID + " " + vDNS));
+                        s_log.log(UlogType.INFO, Utils.executeCommand("/usr/lib/connman/test/set-nameservers", ethernetID + " " + vDNS));
                     }
                     else
                     {
-                        s_log.log(UlogType.INFO, Utils.executeCommand("/usr/lib/connman/test/set-nameservers", eterneID + " " + defDNS));
+                        s_log.log(UlogType.INFO, Utils.executeCommand("/usr/lib/connman/test/set-nameservers", ethernetID + " " + defDNS));
                     }                        
                 }
                 else
                 {
-                    s_log.log(UlogType.INFO, Utils.executeCommand("/usr/lib/connman/test/set-nameservers", eterneID + " " + defDNS));
+                    s_log.log(UlogType.INFO, Utils.executeCommand("/usr/lib/connman/test/set-nameservers", ethernetID + " " + defDNS));
                 }
             }
             else
             {
-                s_log.log(UlogType.INFO, "Couldn't get the ethernet id: " + eterneID);
+                s_log.log(UlogType.INFO, "Couldn't get the ethernet id: " + ethernetID);
             }
         }
 
@@ -367,8 +367,8 @@ namespace MelletraConfigReader
             {
                 validDNS = true;
 
-                string[] vDns = dns.Split(',');
-                foreach (string dnsIP in vDns)
+                string[] dnsIPs = dns.Split(',');
+                foreach (string dnsIP in dnsIPs)
                 {
                     string vDnsIP = dnsIP.Trim();
                     if (!Utils.IsIPv4(vDnsIP))

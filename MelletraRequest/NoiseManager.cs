@@ -36,15 +36,15 @@ namespace MelletraRequest
 
         private HardwareNoiseConfig getHardwareNoiseConfig(JObject obj)
         {
-            UInt32 serialStr = Convert.ToUInt32((string)obj["hwnc_hw_serial"]);
-            if (m_noises.ContainsKey(serialStr))
+            UInt32 serial = Convert.ToUInt32((string)obj["hwnc_hw_serial"]);
+            if (m_noises.ContainsKey(serial))
             {
-                return m_noises[serialStr];
+                return m_noises[serial];
             }
 
-            HardwareNoiseConfig theHndl = new HardwareNoiseConfig();
-            m_noises.Add(serialStr, theHndl);
-            return theHndl;
+            HardwareNoiseConfig config = new HardwareNoiseConfig();
+            m_noises.Add(serial, config);
+            return config;
         }
 
         protected override void addCfgCmd(JObject cmd)

@@ -23,18 +23,18 @@ namespace Enviode1000
         private static void LeerConfig()
         {
             //toma test de equipos de arhcivo de cuentas a supervisar
-            writer6.Flush();
-            stream6.Close();
+            writerCuentas.Flush();
+            streamCuentas.Close();
 
-            FileStream aFile8 = new FileStream(UpdateLib.Folders.getInstallationFolder()+"cuentas.ini", FileMode.Open);
-            StreamReader sr8 = new StreamReader(aFile8);
-            string cuentasAsupervisar = sr8.ReadToEnd();
+            FileStream aFileCuentas = new FileStream(UpdateLib.Folders.getInstallationFolder()+"cuentas.ini", FileMode.Open);
+            StreamReader srCuentas = new StreamReader(aFileCuentas);
+            string cuentasAsupervisar = srCuentas.ReadToEnd();
             if (cuentasAsupervisar.Length == 65536)
             {
-            for (int countquieto2 = 0; countquieto2 < 65536; countquieto2++)
+            for (int nroCuenta = 0; nroCuenta < 65536; nroCuenta++)
             {
-                if (cuentasAsupervisar[countquieto2] == '1')
-                    test_gestion[countquieto2] = 1000;
+                if (cuentasAsupervisar[nroCuenta] == '1')
+                    test_gestion[nroCuenta] = 1000;
             }
                 WriteLine("***;", ";Cuentas a Supervisar Cargadas");
             }
@@ -43,12 +43,12 @@ namespace Enviode1000
                 WriteLine("***;", ";Sin informacion de Cuentas a Supervisar");
             }
             
-            aFile8.Close();
+            aFileCuentas.Close();
 
 
 
-            stream6 = new FileStream(UpdateLib.Folders.getInstallationFolder()+"cuentas.ini", FileMode.Append);
-            writer6 = new StreamWriter(stream6);
+            streamCuentas = new FileStream(UpdateLib.Folders.getInstallationFolder()+"cuentas.ini", FileMode.Append);
+            writerCuentas = new StreamWriter(streamCuentas);
 
             FileStream aFile = new FileStream(UpdateLib.Folders.getInstallationFolder()+"config.ini", FileMode.Open);
             StreamReader sr = new StreamReader(aFile);

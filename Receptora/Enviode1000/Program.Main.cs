@@ -54,30 +54,30 @@ namespace Enviode1000
             }
         }
 
-        public static void Lorsavo_a_Melletra_CfgCmdMsgCb(byte[] ufAfFr)
+        public static void Lorsavo_a_Melletra_CfgCmdMsgCb(byte[] tramaxbee_rx)
         {
             try
             {
-                int numerito = (int)DateTime.UtcNow.Subtract(new DateTime(1970, 1, 1)).TotalSeconds;           
+                int segundosUnix = (int)DateTime.UtcNow.Subtract(new DateTime(1970, 1, 1)).TotalSeconds;           
                 byte tipo = 0x01;     //tipo 01 si es 15 de extendido sino es 02 con datos cuando es mayor a 15      
-                if (ufAfFr[2] > 15) tipo = 0x02;
-                byte[] tramadomo = new byte[13 + ufAfFr[2] - 15];
-                tramadomo[0] = (byte)(numerito >> 24 & 0xff);
-                tramadomo[1] = (byte)(numerito >> 16 & 0xff);
-                tramadomo[2] = (byte)(numerito >> 8 & 0xff);
-                tramadomo[3] = (byte)(numerito >> 0 & 0xff);  
-                tramadomo[4] = ufAfFr[9];
-                tramadomo[5] = ufAfFr[10];
-                tramadomo[6] = ufAfFr[11];
-                tramadomo[7] = ufAfFr[12];
-                tramadomo[8] = ufAfFr[17];
+                if (tramaxbee_rx[2] > 15) tipo = 0x02;
+                byte[] tramadomo = new byte[13 + tramaxbee_rx[2] - 15];
+                tramadomo[0] = (byte)(segundosUnix >> 24 & 0xff);
+                tramadomo[1] = (byte)(segundosUnix >> 16 & 0xff);
+                tramadomo[2] = (byte)(segundosUnix >> 8 & 0xff);
+                tramadomo[3] = (byte)(segundosUnix >> 0 & 0xff);  
+                tramadomo[4] = tramaxbee_rx[9];
+                tramadomo[5] = tramaxbee_rx[10];
+                tramadomo[6] = tramaxbee_rx[11];
+                tramadomo[7] = tramaxbee_rx[12];
+                tramadomo[8] = tramaxbee_rx[17];
                 tramadomo[9] = tipo;
-                tramadomo[10] = ufAfFr[15];
-                tramadomo[11] = ufAfFr[16];
-                tramadomo[12] = (byte)(ufAfFr[2] - 15); 
+                tramadomo[10] = tramaxbee_rx[15];
+                tramadomo[11] = tramaxbee_rx[16];
+                tramadomo[12] = (byte)(tramaxbee_rx[2] - 15); 
                 for (int posare = 1; posare <= tramadomo[12]; posare++)
                 {
-                    tramadomo[12 + posare] = ufAfFr[17 + posare];
+                    tramadomo[12 + posare] = tramaxbee_rx[17 + posare];
                 }
                 m_Request.attachLorsavoCfgFrame(tramadomo);
             }
@@ -140,7 +140,7 @@ namespace Enviode1000
                     par_evento = pair.Value;
                     if (par_evento.Acount == cSend)
                     {
-                        byte[] mac_e5c = Varios_conversores.StringToByteArray(par_evento.MAC.ToString("X"));
+                        byte[] mac_destino = Varios_conversores.StringToByteArray(par_evento.MAC.ToString("X"));
 
                         if (par_evento.Cuenta_nucleador[0] != 0x00)
                         { //Cuenta_nucleador on
@@ -148,7 +148,7 @@ namespace Enviode1000
                             if ((par_evento.Cuenta_nucleador.Length / 4) == 1)
                             {  //el vector de cuentas para el nucleador tiene solo una cuenta en el vector
                                 byte[] codigo_nucle = new byte[2] { 0x02, 0x00 };
-                                byte[] nucleado = Xbee_encapsulado.encapsulado_nucleador(codigo_nucle, tramaxbee, mac_e5c);
+                                byte[] nucleado = Xbee_encapsulado.encapsulado_nucleador(codigo_nucle, tramaxbee, mac_destino);
                                 byte[] array_rs = Xbee_encapsulado.Xbee_dato_encapsulado(nucleado, par_evento.Cuenta_nucleador);
                                 Add_list_to_Xbee(array_rs);
                                 WriteLine("TX CTcfg nucleado;", ";" + BitConverter.ToString(array_rs).Replace("-", ";"));
@@ -159,7 +159,7 @@ namespace Enviode1000
                         }
                         else
                         {  //Cuenta_nucleador off
-                            byte[] array_send = Xbee_encapsulado.Xbee_dato_encapsulado(tramaxbee, mac_e5c);
+                            byte[] array_send = Xbee_encapsulado.Xbee_dato_encapsulado(tramaxbee, mac_destino);
                             Add_list_to_Xbee(array_send);
                             WriteLine("TX CTcfg sin nucleo;", ";" + BitConverter.ToString(array_send).Replace("-", ";"));
                         }
@@ -181,13 +181,13 @@ namespace Enviode1000
         {
             try
             {
-                int numerito = (int)DateTime.UtcNow.Subtract(new DateTime(1970, 1, 1)).TotalSeconds;
+                int segundosUnix = (int)DateTime.UtcNow.Subtract(new DateTime(1970, 1, 1)).TotalSeconds;
                 byte[] tramadomo = new byte[4 + 4 + 8];
 
-                tramadomo[0] = (byte)(numerito >> 24 & 0xff);
-                tramadomo[1] = (byte)(numerito >> 16 & 0xff);
-                tramadomo[2] = (byte)(numerito >> 8 & 0xff);
-                tramadomo[3] = (byte)(numerito >> 0 & 0xff);
+                tramadomo[0] = (byte)(segundosUnix >> 24 & 0xff);
+                tramadomo[1] = (byte)(segundosUnix >> 16 & 0xff);
+                tramadomo[2] = (byte)(segundosUnix >> 8 & 0xff);
+                tramadomo[3] = (byte)(segundosUnix >> 0 & 0xff);
 
                 tramadomo[4] = DL[0];
                 tramadomo[5] = DL[1];
@@ -264,11 +264,11 @@ namespace Enviode1000
                     return;
                 }
                 stream = new FileStream(UpdateLib.Folders.getInstallationFolder() + "as.dat", FileMode.Append);
-                stream6 = new FileStream(UpdateLib.Folders.getInstallationFolder() + "cuentas.ini", FileMode.Append);
+                streamCuentas = new FileStream(UpdateLib.Folders.getInstallationFolder() + "cuentas.ini", FileMode.Append);
                 writer = new StreamWriter(stream);
 
                 m_Request = new MelletraRequest.MelletraRequest();//solo para log
-                writer6 = new StreamWriter(stream6);
+                writerCuentas = new StreamWriter(streamCuentas);
 
                 System.Diagnostics.Process.GetCurrentProcess().PriorityClass =  ProcessPriorityClass.High;
 
@@ -645,12 +645,12 @@ namespace Enviode1000
                     WriteLine("***;", ";Aplicar Config por Boton ;");
                     try
                     {
-                        string usbpnidrive = "";
-                        if (File.Exists("/media/pendrive-sda1/ip.txt")) usbpnidrive = "'/media/pendrive-sda1/'";
-                        if (File.Exists("/media/pendrive-sdb1/ip.txt")) usbpnidrive = "'/media/pendrive-sdb1/'";
-                        if (File.Exists("/media/pendrive-sdc1/ip.txt")) usbpnidrive = "'/media/pendrive-sdc1/'";
-                        if (File.Exists("/media/pendrive-sdd1/ip.txt")) usbpnidrive = "'/media/pendrive-sdd1/'";
-                        if (usbpnidrive != "")
+                        string pendrive = "";
+                        if (File.Exists("/media/pendrive-sda1/ip.txt")) pendrive = "'/media/pendrive-sda1/'";
+                        if (File.Exists("/media/pendrive-sdb1/ip.txt")) pendrive = "'/media/pendrive-sdb1/'";
+                        if (File.Exists("/media/pendrive-sdc1/ip.txt")) pendrive = "'/media/pendrive-sdc1/'";
+                        if (File.Exists("/media/pendrive-sdd1/ip.txt")) pendrive = "'/media/pendrive-sdd1/'";
+                        if (pendrive != "")
                         {
                             WriteLine("***;", ";Pendrive detectado ;");
                             System.Diagnostics.Process.Start("/usr/local/bin/belnenix-read-pendrives.sh");
@@ -703,11 +703,9 @@ namespace Enviode1000
         {
             return beagle;
         }
-        public static void actualization(string HaW)
+        public static void actualization(string placa)
         {
-            string s = HaW;
-
-            if (s == "White" || s == "Black")
+            if (placa == "White" || placa == "Black")
             {
                 beagleBoardDetected = true;
             }
@@ -742,17 +740,17 @@ namespace Enviode1000
 
                 byte[] SENSOR = new byte[4];
                 byte[] CUENTA = new byte[2];
-                byte[] MACARRAY = new byte[9];
+                byte[] EVENTO = new byte[9];
                 byte[] NUCLEADOR = new byte[4];
                 #region extracto datos e imprimo resultados
                 System.Array.Copy(dato_rx, 8, SENSOR, 0, 4);
-                string SeFue = BitConverter.ToString(SENSOR).Replace("-", "");
+                string eMac = BitConverter.ToString(SENSOR).Replace("-", "");
 
                 System.Array.Copy(dato_rx, 15, CUENTA, 0, 2);
                 string eCuenta = BitConverter.ToString(CUENTA).Replace("-", "");
 
-                System.Array.Copy(dato_rx, 15, MACARRAY, 0, 9);
-                actualiza_estado(SeFue, eCuenta, MACARRAY, NUCLEADOR);
+                System.Array.Copy(dato_rx, 15, EVENTO, 0, 9);
+                actualiza_estado(eMac, eCuenta, EVENTO, NUCLEADOR);
 
                 if (dato_rx[2] > 29)
                 {
@@ -761,16 +759,16 @@ namespace Enviode1000
                         System.Array.Copy(dato_rx, 24, CUENTA, 0, 2);
                         eCuenta = BitConverter.ToString(CUENTA).Replace("-", "");
 
-                        System.Array.Copy(dato_rx, 24, MACARRAY, 0, 9);
+                        System.Array.Copy(dato_rx, 24, EVENTO, 0, 9);
 
-                        actualiza_estado(SeFue, eCuenta, MACARRAY, NUCLEADOR);
+                        actualiza_estado(eMac, eCuenta, EVENTO, NUCLEADOR);
                     }
                 }
                 #endregion
             }
-            catch (System.Exception tt)
+            catch (System.Exception ex)
             {
-                WriteLine("***;", ";Error Analisis_XBEE " + tt.ToString());
+                WriteLine("***;", ";Error Analisis_XBEE " + ex.ToString());
             }
         }
 

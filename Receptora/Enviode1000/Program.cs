@@ -41,9 +41,9 @@ namespace Enviode1000
         private static MelletraRequest.MelletraRequest m_Request = null;
         private static System.IO.StreamWriter writer = null;
 
-        private static System.IO.FileStream stream6 = null;
+        private static System.IO.FileStream streamCuentas = null;
 
-        private static System.IO.StreamWriter writer6=null;
+        private static System.IO.StreamWriter writerCuentas=null;
         private static System.IO.Ports.SerialPort ModemPort = new System.IO.Ports.SerialPort();
         private static System.IO.Ports.SerialPort managementPort = new System.IO.Ports.SerialPort();
         private static System.IO.Ports.SerialPort backupSerialPort = new System.IO.Ports.SerialPort();
@@ -942,7 +942,7 @@ namespace Enviode1000
 
         public static void send_nucleators()
         {
-           Dictionary<uint, uint> DicPosta = new Dictionary<uint, uint>();
+           Dictionary<uint, uint> DicNucleados = new Dictionary<uint, uint>();
             try
             {
                 byte[] rr_5m = new byte[9] { 0x88, 0x88, 0x18, 0x13, 0x52, 0x11, 0x11, 0x9a, 0x20 };
@@ -958,19 +958,19 @@ namespace Enviode1000
                     uint N = uint.Parse(BitConverter.ToString(kvp.Value.Cuenta_nucleador).Replace("-", ""), System.Globalization.NumberStyles.HexNumber);
                     uint M = (uint)(kvp.Key);
 
-                    DicPosta.Add(M, N);
+                    DicNucleados.Add(M, N);
 
                 }
 
 
                 m_Request.writeLog("Imprimiendo diccionario de nucleados en log.......");
-                foreach (KeyValuePair<uint, uint> kvp1 in DicPosta)
+                foreach (KeyValuePair<uint, uint> kvp1 in DicNucleados)
                 {
                     WriteLineLog_data("MAC =; " + kvp1.Key.ToString("X") + "; NUC = ;" + kvp1.Value.ToString("X"));
                 }
 
 
-                m_Request.sendNucleationData(DicPosta);
+                m_Request.sendNucleationData(DicNucleados);
 
             }
             catch (Exception e)
