@@ -359,23 +359,7 @@ namespace GuardianLib
 
         public static bool IsApplicationRunningOnMono(string processName)
         {
-            ProcessModuleCollection pmods;
-            foreach (Process p in GetMonoProcesses())
-            {
-                if (RunsExe(p, processName))
-                {
-                    return true;
-                }
-                pmods = p.Modules;
-                for (int i = 0; i < pmods.Count; i++)
-                {
-                    if (pmods[i].FileName.EndsWith(processName))
-                    {
-                        return true;
-                    }
-                }
-            }
-            return false;
+            return GetDeadMonoProcess(processName) != null;
         }
 
         //a mono process names its exe among its arguments (an exe loaded into memory is no module of it)
