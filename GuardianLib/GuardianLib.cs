@@ -255,19 +255,27 @@ namespace GuardianLib
             Process[] monop = GetMonoProcesses();            
             for (int i=0;i<monop.Length;i++)
             {
-                if (RunsExe(monop[i], processName))
+                try
                 {
-                    return monop[i];
-                }
-                ProcessModuleCollection pmods = monop[i].Modules;
-                for (int x = 0; x < pmods.Count; x++)
-                {                    
-                    if (pmods[x].FileName.EndsWith(processName))
+                    if (RunsExe(monop[i], processName))
                     {
                         return monop[i];
-                    }                    
+                    }
+                    ProcessModuleCollection pmods = monop[i].Modules;
+                    for (int x = 0; x < pmods.Count; x++)
+                    {                    
+                        if (pmods[x].FileName.EndsWith(processName))
+                        {
+                            return monop[i];
+                        }                    
+                    }
                 }
-                
+                catch (IOException) //ended while looked at (its /proc entry is gone): it runs nothing
+                {
+                }
+                catch (InvalidOperationException) //ended while looked at (its modules): it runs nothing
+                {
+                }
             }
             return null;
         }
@@ -381,13 +389,19 @@ namespace GuardianLib
             List<Process> ret = new List<Process>();
             foreach (Process p in monop)
             {
-                if ("mono" == p.ProcessName
-      || "/usr/bin/mono" == p.ProcessName
-      || "/usr/local/bin/mono" == p.ProcessName
-      || p.ProcessName.Contains("mono-sgen"))
+                try
                 {
-                    ret.Add(p);
-                }                
+                    if ("mono" == p.ProcessName
+          || "/usr/bin/mono" == p.ProcessName
+          || "/usr/local/bin/mono" == p.ProcessName
+          || p.ProcessName.Contains("mono-sgen"))
+                    {
+                        ret.Add(p);
+                    }                
+                }
+                catch (InvalidOperationException) //ended since it was listed: it runs nothing
+                {
+                }
             }
             return ret.ToArray();
         }

@@ -27,6 +27,12 @@ public class GuardianTests
         Process earlier = Process.Start(new ProcessStartInfo("mono", "MelletraUpdate.exe") { WorkingDirectory = Utils.GetProcessPath(), UseShellExecute = false });
         Assert.True(Wait.For(() => Utils.GetProcessPID("MelletraUpdate.exe") == earlier.Id));
 
+        // other mono programs end all the time while the guardian looks through the running ones
+        bool churning = true;
+        ThreadStart churn = () => { while (churning) Process.Start(new ProcessStartInfo("mono", "Ending.exe") { UseShellExecute = false, RedirectStandardError = true }).WaitForExit(); };
+        new Thread(churn).Start();
+        new Thread(churn).Start();
+
         int round = 0, firstPid = 0, secondPid = 0, reloads = 0;
         try
         {
@@ -36,7 +42,7 @@ public class GuardianTests
                 if (round == 1)
                 {
                     Assert.Equal("MelletraUpdate.exe", File.ReadAllText(cfg).Trim());
-                    File.AppendAllText(cfg, "NotThere.exe\n");
+                    File.AppendAllText(cfg, "NotThere.exe\nAfterIt.exe\n"); // its mono ends at once, while the next one is looked for
                     Thread.Sleep(1000); // the file watcher reloads the list
                     reloads = reloadsPrinted();
                 }
@@ -57,12 +63,15 @@ public class GuardianTests
         }
         finally
         {
+            churning = false;
             Console.SetOut(console);
             if (!earlier.HasExited) earlier.Kill();
         }
 
         Assert.Contains("File guardian.cfg not found. Created a new guardian file with execution of MelletraUpdate.exe", written());
         Assert.Contains("Creating process: NotThere.exe", written());
+        Assert.Contains("Creating process: AfterIt.exe", written());
+        Assert.DoesNotContain("| ERROR |", written()); // no pass ended at a process that ended while looked at
         Assert.Equal(earlier.Id, firstPid);
         Assert.NotEqual(0, secondPid);
         Assert.NotEqual(firstPid, secondPid);
