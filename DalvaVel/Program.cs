@@ -732,6 +732,7 @@ namespace DalvaVel
             textBoxIntentos = config.AppSettings.Settings["textBoxIntentos"].Value;
 
             textBoxEspera = config.AppSettings.Settings["textEspera"].Value;
+            monitoreo_count = Convert.ToInt32(textBoxEspera); // the timer runs before the first send sets it
 
             IntervalotextBox = config.AppSettings.Settings["IntervalotextBox"].Value;
 
@@ -749,6 +750,7 @@ namespace DalvaVel
             textBoxReintentos = config.AppSettings.Settings["textBoxReintentos"].Value;
 
 
+            Timeout = (DateTime.Now.Ticks / TimeSpan.TicksPerMinute); // the first send reads it, maybe before the connection thread sets it
             connect_TCP.Start();
 
             Console.WriteLine("presione cualquier tecla para continuar... ");
