@@ -17,6 +17,14 @@ public class ReceiverTests
         Receiver.Modem.Write(Receiver.FromDevice(mac, contactId));
     }
 
+    // Once the receiver's queue to the monitoring software is empty, the index of the next message there:
+    // what it queued is sent (one more time when its ACK came late)
+    private static int Sent()
+    {
+        Assert.True(Wait.For(() => ((System.Collections.ICollection)Receiver.Field("colaMonitoreo")).Count == 0));
+        return Receiver.Messages.Count;
+    }
+
     [Fact]
     public void AlarmEventGoesToTheMonitoringAndIsAcknowledgedToTheDevice()
     {
@@ -44,19 +52,21 @@ public class ReceiverTests
     [Fact]
     public void UnacknowledgedMessageIsSentAgainAndRewrittenAsLateOnceOld()
     {
+        Sent(); // no heartbeat ahead of it
         int mark = Receiver.Messages.Count;
         Receiver.Silent = true;
-        Event(0x4091D530, Receiver.ContactId("2222", '1', "13101002"));
-        Assert.Equal("5011 182222113101002", Receiver.WaitMessage("5011 182222", ref mark));
-        mark++;
-        Assert.Equal("5011 182222113101002", Receiver.WaitMessage("5011 182222", ref mark));
-
-        Thread.Sleep(3500); // older than mensajeTimeoutS, 3 s in the tests' config.ini
-        Receiver.Silent = false;
+        try
+        {
+            Event(0x4091D530, Receiver.ContactId("2222", '1', "13101002"));
+            Assert.Equal("5011 182222113101002", Receiver.WaitMessage("5011 182222", ref mark));
+            mark++;
+            Assert.Equal("5011 182222113101002", Receiver.WaitMessage("5011 182222", ref mark));
+            Thread.Sleep(3500); // older than mensajeTimeoutS, 3 s in the tests' config.ini
+        }
+        finally { Receiver.Silent = false; }
         Assert.Equal("5011 182222175511119", Receiver.WaitMessage("5011 182222175511119", ref mark));
-        mark++;
-        Thread.Sleep(1500);
-        lock (Receiver.Messages) Assert.DoesNotContain(Receiver.Messages.Skip(mark), m => m.StartsWith("5011 182222"));
+        Sent(); // acknowledged, the late message leaves the queue
+        lock (Receiver.Messages) Assert.Equal("5011 182222175511119", Receiver.Messages.Last(m => m.StartsWith("5011 182222")));
     }
 
     [Fact]
@@ -170,6 +180,7 @@ public class ReceiverTests
                 Event(0x4091D590, Receiver.ContactId("9990", '1', "13001001"));
                 Assert.True(Wait.For(() => { lock (received) return received.Contains("5011 189990113001001"); }));
                 Receiver.WaitMessage("5011 189990113001001", ref mark); // and on the backup serial port
+                Sent(); // its acknowledgement taken
             }
             Assert.True(Wait.For(() => (int)Receiver.Field("currentClient") == 0, 2000)); // it closed its connection: at once, not at a later failed send
         }
@@ -227,12 +238,13 @@ public class ReceiverTests
             Assert.Equal("5011 184444135001000", Receiver.WaitMessage("5011 1844441350", ref mark));
             mark++;
         }
+        mark = Sent();
         Thread.Sleep(1000);
         lock (Receiver.Messages) Assert.DoesNotContain(Receiver.Messages.Skip(mark), m => m.StartsWith("5011 1844441350"));
 
         Event(0x4091D532, Receiver.ContactId("4444", '1', "60301000")); // periodic test 603
         Assert.Equal("5011 184444335001000", Receiver.WaitMessage("5011 1844443350", ref mark));
-        mark++;
+        mark = Sent();
         Thread.Sleep(1000);
         lock (Receiver.Messages) Assert.DoesNotContain(Receiver.Messages.Skip(mark), m => m.StartsWith("5011 18444413500") || m.StartsWith("5011 18444433500"));
     }
