@@ -61,6 +61,7 @@ public class LocalHttpServer : IDisposable
     {
         m_Listener = new System.Net.HttpListener();
         m_Listener.Prefixes.Add(Url + "/");
+        m_Listener.IgnoreWriteExceptions = true; // a client that gave up waiting (the local admin query waits 0.5 s) stops no other
         m_Listener.Start();
         var listener = m_Listener;
         new System.Threading.Thread(() => Serve(listener)) { IsBackground = true }.Start();
