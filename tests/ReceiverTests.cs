@@ -52,8 +52,7 @@ public class ReceiverTests
     [Fact]
     public void UnacknowledgedMessageIsSentAgainAndRewrittenAsLateOnceOld()
     {
-        Sent(); // no heartbeat ahead of it
-        int mark = Receiver.Messages.Count;
+        int mark = Sent(); // no heartbeat ahead of it
         Receiver.Silent = true;
         try
         {
